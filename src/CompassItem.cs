@@ -77,7 +77,7 @@ namespace BrilaNex
                 // built-in emblem, which is hidden once the mini is there.
                 var mini = Kind == CompassTargets.Kind.Enemy
                     ? RobeMini.Spawn(emblem, CompassItemBuilder.EmblemHeight, Settings.CompassRobeYaw.Value)
-                    : ExtractionMini.Spawn(emblem, CompassItemBuilder.EmblemHeight);
+                    : ExtractionMini.Spawn(emblem, CompassItemBuilder.EmblemHeight)?.gameObject;
 
                 if (mini != null)
                 {

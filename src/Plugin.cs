@@ -53,6 +53,14 @@ namespace BrilaNex
             {
                 Log.LogInfo("All-Seeing Monocle is switched off in the config.");
             }
+            if (Settings.DecoyBearEnabled.Value)
+            {
+                Register("Decoy Bear", DecoyBearBuilder.Build);
+            }
+            else
+            {
+                Log.LogInfo("Decoy Bear is switched off in the config.");
+            }
 
             Log.LogInfo($"{Name} {Version} loaded.");
         }

@@ -42,6 +42,12 @@ internal static class Settings
     internal static ConfigEntry<bool> MonocleDebugLog;
     internal static ConfigEntry<string> MonocleHighlight;
 
+    // ---- [Decoy Bear] ------------------------------------------------------------------------
+
+    internal static ConfigEntry<bool> DecoyBearEnabled;
+    internal static ConfigEntry<int> DecoyBearPriceK;
+    internal static ConfigEntry<bool> DecoyBearDebugLog;
+
     /// <summary>Binds every setting and its info text.</summary>
     internal static void Bind(ConfigFile c)
     {
@@ -127,5 +133,14 @@ internal static class Settings
             "Moves the arrow up or down, in multiples of its own size (+ = up).");
         CompassDebugLog = c.Bind("Pocket Compasses", "DebugLog", true,
             "Logs uses, rejections, where the arrow is anchored and why it ended (LogOutput.log).");
+
+        // ---- [Decoy Bear] -----------------------------------------------------------------
+        DecoyBearEnabled = c.Bind("Decoy Bear", "Enabled", true,
+            "Adds the Decoy Bear to the shop: wind it up and it calls enemies to itself (restart to apply).");
+        DecoyBearPriceK = c.Bind("Decoy Bear", "Price", 4,
+            new ConfigDescription("Shop price in thousands ($4K = 4). Fixed: it doesn't rise from level to level (restart to apply).",
+                                  new AcceptableValueRange<int>(1, 100)));
+        DecoyBearDebugLog = c.Bind("Decoy Bear", "DebugLog", true,
+            "Logs winding, arming, calls, hits and why it broke (LogOutput.log).");
     }
 }

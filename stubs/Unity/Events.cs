@@ -1,0 +1,67 @@
+// Stand-in for UnityEngine.Events: UnityEvent with its persistent (serialized, switchable) listeners and its
+// runtime listeners.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
+
+    [Serializable]
+    public class UnityEvent
+    {
+        [Serializable]
+        private class PersistentCall
+        {
+            [SerializeField] internal Object m_Target;
+            [SerializeField] internal string m_MethodName;
+            [SerializeField] internal UnityEventCallState m_CallState = UnityEventCallState.RuntimeOnly;
+        }
+
+        [SerializeField] private List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
+        // Listeners added from code are not serialized, so a copy has none.
+        private readonly List<UnityAction> runtime = new List<UnityAction>();
+
+        public UnityEvent() { }
+
+        internal void AddPersistentListener(Object target, string methodName)
+            => m_PersistentCalls.Add(new PersistentCall { m_Target = target, m_MethodName = methodName });
+
+        public int GetPersistentEventCount() => m_PersistentCalls.Count;
+        public Object GetPersistentTarget(int index) => m_PersistentCalls[index].m_Target;
+        public string GetPersistentMethodName(int index) => m_PersistentCalls[index].m_MethodName;
+        public void SetPersistentListenerState(int index, UnityEventCallState state) => m_PersistentCalls[index].m_CallState = state;
+
+        public void AddListener(UnityAction call) { if (call != null) runtime.Add(call); }
+        public void RemoveListener(UnityAction call) => runtime.Remove(call);
+        public void RemoveAllListeners() => runtime.Clear();
+
+        // The persistent calls that are on and whose target lives, then the runtime listeners.
+        public void Invoke()
+        {
+            foreach (PersistentCall call in m_PersistentCalls.ToArray())
+            {
+                if (call.m_CallState == UnityEventCallState.Off || call.m_Target == null || string.IsNullOrEmpty(call.m_MethodName)) continue;
+                MethodInfo method = Find(call.m_Target.GetType(), call.m_MethodName);
+                if (method == null) continue;
+                try { method.Invoke(call.m_Target, null); }
+                catch (TargetInvocationException e) when (e.InnerException != null) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+            }
+            foreach (UnityAction action in runtime.ToArray()) action();
+        }
+
+        private static MethodInfo Find(Type type, string name)
+        {
+            for (Type t = type; t != null; t = t.BaseType)
+            {
+                MethodInfo m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (m != null) return m;
+            }
+            return null;
+        }
+    }
+}

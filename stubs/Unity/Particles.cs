@@ -1,0 +1,262 @@
+// Stand-in for Unity's particle system: its modules keep their values, Play/Stop keep time, and the particle
+// count follows the bursts and the start lifetime. No particle is simulated or drawn.
+using System;
+
+namespace UnityEngine
+{
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Donut = 17, Rectangle = 18 }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+
+    [Serializable]
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+    }
+
+    [Serializable]
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+
+    [Serializable]
+    public class Gradient
+    {
+        [SerializeField] private GradientColorKey[] m_ColorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        [SerializeField] private GradientAlphaKey[] m_AlphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+
+        public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_ColorKeys.Clone(); set => m_ColorKeys = Sorted(value, k => k.time); }
+        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_AlphaKeys.Clone(); set => m_AlphaKeys = Sorted(value, k => k.time); }
+
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
+        {
+            this.colorKeys = colorKeys;
+            this.alphaKeys = alphaKeys;
+        }
+
+        // Blends linearly between the keys around time, holding the end keys beyond them.
+        public Color Evaluate(float time)
+        {
+            Color c = Color.white;
+            if (m_ColorKeys.Length > 0)
+                c = Blend(m_ColorKeys, time, k => k.time, k => k.color, Color.Lerp);
+            c.a = m_AlphaKeys.Length > 0 ? Blend(m_AlphaKeys, time, k => k.time, k => k.alpha, Mathf.Lerp) : 1f;
+            return c;
+        }
+
+        private static T[] Sorted<T>(T[] keys, Func<T, float> time)
+        {
+            var copy = keys == null ? new T[0] : (T[])keys.Clone();
+            Array.Sort(copy, (a, b) => time(a).CompareTo(time(b)));
+            return copy;
+        }
+
+        private static V Blend<K, V>(K[] keys, float t, Func<K, float> time, Func<K, V> value, Func<V, V, float, V> lerp)
+        {
+            if (t <= time(keys[0])) return value(keys[0]);
+            for (int i = 1; i < keys.Length; i++)
+            {
+                if (t > time(keys[i])) continue;
+                float span = time(keys[i]) - time(keys[i - 1]);
+                return lerp(value(keys[i - 1]), value(keys[i]), span > 0f ? (t - time(keys[i - 1])) / span : 1f);
+            }
+            return value(keys[keys.Length - 1]);
+        }
+    }
+
+    [RequireComponent(typeof(ParticleSystemRenderer))]
+    public sealed class ParticleSystem : Component
+    {
+        [Serializable]
+        public struct MinMaxCurve
+        {
+            [SerializeField] private float m_ConstantMin;
+            [SerializeField] private float m_ConstantMax;
+            [SerializeField] private bool m_TwoConstants;
+
+            public MinMaxCurve(float constant) { m_ConstantMin = 0f; m_ConstantMax = constant; m_TwoConstants = false; }
+            public MinMaxCurve(float min, float max) { m_ConstantMin = min; m_ConstantMax = max; m_TwoConstants = true; }
+
+            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
+            public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
+            internal float Largest => m_TwoConstants ? Math.Max(m_ConstantMin, m_ConstantMax) : m_ConstantMax;
+
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        }
+
+        [Serializable]
+        public struct MinMaxGradient
+        {
+            [SerializeField] private Color m_ColorMin;
+            [SerializeField] private Color m_ColorMax;
+            [SerializeField] private Gradient m_Gradient;
+
+            public MinMaxGradient(Color color) { m_ColorMin = Color.black; m_ColorMax = color; m_Gradient = null; }
+            public MinMaxGradient(Color min, Color max) { m_ColorMin = min; m_ColorMax = max; m_Gradient = null; }
+            public MinMaxGradient(Gradient gradient) { m_ColorMin = Color.black; m_ColorMax = Color.white; m_Gradient = gradient; }
+        }
+
+        [Serializable]
+        public struct Burst
+        {
+            [SerializeField] private float m_Time;
+            [SerializeField] private MinMaxCurve m_Count;
+
+            public Burst(float _time, short _count) { m_Time = _time; m_Count = _count; }
+
+            public MinMaxCurve count { get => m_Count; set => m_Count = value; }
+        }
+
+        // main
+        [SerializeField] private bool m_PlayOnAwake = true;
+        [SerializeField] private bool m_Loop = true;
+        [SerializeField] private float m_Duration = 5f;
+        [SerializeField] private MinMaxCurve m_StartLifetime = 5f;
+        [SerializeField] private MinMaxCurve m_StartSpeed = 5f;
+        [SerializeField] private MinMaxCurve m_StartSize = 1f;
+        [SerializeField] private MinMaxCurve m_StartRotation = 0f;
+        [SerializeField] private MinMaxGradient m_StartColor = new MinMaxGradient(Color.white);
+        [SerializeField] private MinMaxCurve m_GravityModifier = 0f;
+        [SerializeField] private ParticleSystemSimulationSpace m_SimulationSpace;
+        [SerializeField] private int m_MaxParticles = 1000;
+        // emission
+        [SerializeField] private bool m_EmissionEnabled = true;
+        [SerializeField] private MinMaxCurve m_RateOverTime = 10f;
+        [SerializeField] private Burst[] m_Bursts = new Burst[0];
+        // shape
+        [SerializeField] private bool m_ShapeEnabled = true;
+        [SerializeField] private ParticleSystemShapeType m_ShapeType = ParticleSystemShapeType.Cone;
+        [SerializeField] private float m_Radius = 1f;
+        // colorOverLifetime
+        [SerializeField] private bool m_ColorEnabled;
+        [SerializeField] private MinMaxGradient m_ColorOverLifetime = new MinMaxGradient(Color.white);
+        // rotationOverLifetime
+        [SerializeField] private bool m_RotationEnabled;
+        [SerializeField] private MinMaxCurve m_RotationZ = 0f;
+        // limitVelocityOverLifetime
+        [SerializeField] private bool m_LimitEnabled;
+        [SerializeField] private float m_Dampen;
+        [SerializeField] private MinMaxCurve m_Limit = 1f;
+
+        // Not serialized: a copy starts stopped.
+        private bool playing;
+        private float playTime;
+
+        public MainModule main => new MainModule(this);
+        public EmissionModule emission => new EmissionModule(this);
+        public ShapeModule shape => new ShapeModule(this);
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule(this);
+        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
+
+        // A system on an inactive object does not start.
+        public void Play()
+        {
+            if (gameObject == null || !gameObject.activeInHierarchy) return;
+            playing = true;
+            playTime = Time.time;
+        }
+
+        // Stops and clears: nothing is left alive.
+        public void Stop() => playing = false;
+
+        // A looping system plays until stopped; a single shot until its last particle has died.
+        public bool isPlaying => playing && (m_Loop || Time.time < playTime + m_Duration + m_StartLifetime.Largest);
+
+        public int particleCount
+        {
+            get
+            {
+                if (!playing || !m_EmissionEnabled) return 0;
+                if (!m_Loop && Time.time >= playTime + m_StartLifetime.Largest) return 0;
+                float total = 0f;
+                foreach (Burst b in m_Bursts) total += b.count.Largest;
+                return (int)Math.Min(Math.Max(0f, total), m_MaxParticles);
+            }
+        }
+
+        public struct MainModule
+        {
+            private readonly ParticleSystem s;
+            internal MainModule(ParticleSystem system) { s = system; }
+
+            public bool playOnAwake { get => s.m_PlayOnAwake; set => s.m_PlayOnAwake = value; }
+            public bool loop { get => s.m_Loop; set => s.m_Loop = value; }
+            public float duration { get => s.m_Duration; set => s.m_Duration = value; }
+            public MinMaxCurve startLifetime { get => s.m_StartLifetime; set => s.m_StartLifetime = value; }
+            public MinMaxCurve startSpeed { get => s.m_StartSpeed; set => s.m_StartSpeed = value; }
+            public MinMaxCurve startSize { get => s.m_StartSize; set => s.m_StartSize = value; }
+            public MinMaxCurve startRotation { get => s.m_StartRotation; set => s.m_StartRotation = value; }
+            public MinMaxGradient startColor { get => s.m_StartColor; set => s.m_StartColor = value; }
+            public MinMaxCurve gravityModifier { get => s.m_GravityModifier; set => s.m_GravityModifier = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => s.m_SimulationSpace; set => s.m_SimulationSpace = value; }
+            public int maxParticles { get => s.m_MaxParticles; set => s.m_MaxParticles = Math.Max(0, value); }
+        }
+
+        public struct EmissionModule
+        {
+            private readonly ParticleSystem s;
+            internal EmissionModule(ParticleSystem system) { s = system; }
+
+            public bool enabled { get => s.m_EmissionEnabled; set => s.m_EmissionEnabled = value; }
+            public MinMaxCurve rateOverTime { get => s.m_RateOverTime; set => s.m_RateOverTime = value; }
+            public int burstCount
+            {
+                get => s.m_Bursts.Length;
+                set => Array.Resize(ref s.m_Bursts, Math.Max(0, value));
+            }
+            public void SetBursts(Burst[] bursts) => s.m_Bursts = bursts == null ? new Burst[0] : (Burst[])bursts.Clone();
+            public Burst GetBurst(int index) => s.m_Bursts[index];
+        }
+
+        public struct ShapeModule
+        {
+            private readonly ParticleSystem s;
+            internal ShapeModule(ParticleSystem system) { s = system; }
+
+            public bool enabled { get => s.m_ShapeEnabled; set => s.m_ShapeEnabled = value; }
+            public ParticleSystemShapeType shapeType { get => s.m_ShapeType; set => s.m_ShapeType = value; }
+            public float radius { get => s.m_Radius; set => s.m_Radius = value; }
+        }
+
+        public struct ColorOverLifetimeModule
+        {
+            private readonly ParticleSystem s;
+            internal ColorOverLifetimeModule(ParticleSystem system) { s = system; }
+
+            public bool enabled { get => s.m_ColorEnabled; set => s.m_ColorEnabled = value; }
+            public MinMaxGradient color { get => s.m_ColorOverLifetime; set => s.m_ColorOverLifetime = value; }
+        }
+
+        public struct RotationOverLifetimeModule
+        {
+            private readonly ParticleSystem s;
+            internal RotationOverLifetimeModule(ParticleSystem system) { s = system; }
+
+            public bool enabled { get => s.m_RotationEnabled; set => s.m_RotationEnabled = value; }
+            public MinMaxCurve z { get => s.m_RotationZ; set => s.m_RotationZ = value; }
+        }
+
+        public struct LimitVelocityOverLifetimeModule
+        {
+            private readonly ParticleSystem s;
+            internal LimitVelocityOverLifetimeModule(ParticleSystem system) { s = system; }
+
+            public bool enabled { get => s.m_LimitEnabled; set => s.m_LimitEnabled = value; }
+            public float dampen { get => s.m_Dampen; set => s.m_Dampen = value; }
+            public MinMaxCurve limit { get => s.m_Limit; set => s.m_Limit = value; }
+        }
+    }
+
+    public sealed class ParticleSystemRenderer : Renderer
+    {
+        [SerializeField] private ParticleSystemRenderMode m_RenderMode = ParticleSystemRenderMode.Billboard;
+
+        public ParticleSystemRenderMode renderMode { get => m_RenderMode; set => m_RenderMode = value; }
+    }
+}

@@ -1,0 +1,607 @@
+// Stand-in for Unity's rendering types: shaders, materials, meshes, textures, renderers, cameras and lights.
+// Nothing is drawn; the data the plug-in computes with (mesh geometry, bounds, material values, pixels) is real.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum IndexFormat { UInt16, UInt32 }
+}
+
+namespace UnityEngine
+{
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, RGB565 = 4, Default = 7, ARGBFloat = 11, RFloat = 14, DefaultHDR = 9, R8 = 16 }
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R8 = 63, RGBAHalf = 17, RGBAFloat = 20 }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightShadows { None, Hard, Soft }
+    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+
+    [Flags]
+    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
+
+    public sealed class Shader : Object
+    {
+        private static readonly Dictionary<string, Shader> known = new Dictionary<string, Shader>();
+        internal readonly string[] properties;
+        internal readonly int queue;
+
+        private Shader(string name, int queue, params string[] properties)
+        {
+            this.name = name;
+            this.queue = queue;
+            this.properties = properties;
+        }
+
+        static Shader()
+        {
+            foreach (Shader s in new[]
+            {
+                new Shader("Standard", 2000, "_Color", "_MainTex", "_BumpMap", "_MetallicGlossMap", "_EmissionColor", "_EmissionMap", "_OcclusionMap", "_Metallic", "_Glossiness"),
+                new Shader("Sprites/Default", 3000, "_MainTex", "_Color"),
+                new Shader("Unlit/Color", 2000, "_Color"),
+                new Shader("UI/Default", 3000, "_MainTex", "_Color"),
+                new Shader("TextMeshPro/Distance Field", 3000, "_FaceColor", "_MainTex"),
+                new Shader("Game/Lit", 2000, "_BaseColor", "_BaseMap", "_BumpMap", "_MetallicGlossMap", "_EmissionColor", "_EmissionMap", "_OcclusionMap", "_Metallic", "_Smoothness"),
+            })
+                known[s.name] = s;
+        }
+
+        public static Shader Find(string name) => name != null && known.TryGetValue(name, out Shader s) ? s : null;
+
+        internal bool Has(string property) => Array.IndexOf(properties, property) >= 0;
+    }
+
+    public class Material : Object
+    {
+        [SerializeField] private Shader m_Shader;
+        [SerializeField] private int m_RenderQueue = -1; // -1: the shader's queue
+        [SerializeField] private MaterialGlobalIlluminationFlags m_GIFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
+        [SerializeField] private List<string> m_TexNames = new List<string>();
+        [SerializeField] private List<Texture> m_TexValues = new List<Texture>();
+        [SerializeField] private List<string> m_ColorNames = new List<string>();
+        [SerializeField] private List<Color> m_ColorValues = new List<Color>();
+        [SerializeField] private List<string> m_FloatNames = new List<string>();
+        [SerializeField] private List<float> m_FloatValues = new List<float>();
+        [SerializeField] private List<string> m_Keywords = new List<string>();
+
+        private Material() { }
+        public Material(Shader shader) { m_Shader = shader; }
+        public Material(Material source)
+        {
+            if (source == null) throw new ArgumentNullException(nameof(source));
+            name = source.name;
+            m_Shader = source.m_Shader;
+            m_RenderQueue = source.m_RenderQueue;
+            m_GIFlags = source.m_GIFlags;
+            m_TexNames = new List<string>(source.m_TexNames);
+            m_TexValues = new List<Texture>(source.m_TexValues);
+            m_ColorNames = new List<string>(source.m_ColorNames);
+            m_ColorValues = new List<Color>(source.m_ColorValues);
+            m_FloatNames = new List<string>(source.m_FloatNames);
+            m_FloatValues = new List<float>(source.m_FloatValues);
+            m_Keywords = new List<string>(source.m_Keywords);
+        }
+
+        public Shader shader { get => m_Shader; set => m_Shader = value; }
+        public int renderQueue
+        {
+            get => m_RenderQueue >= 0 ? m_RenderQueue : (m_Shader != null ? m_Shader.queue : 2000);
+            set => m_RenderQueue = value;
+        }
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get => m_GIFlags; set => m_GIFlags = value; }
+
+        // The main colour is _Color, or _BaseColor on shaders that have that instead.
+        private string ColorProperty => HasProperty("_Color") || !HasProperty("_BaseColor") ? "_Color" : "_BaseColor";
+        private string TextureProperty => HasProperty("_MainTex") || !HasProperty("_BaseMap") ? "_MainTex" : "_BaseMap";
+        public Color color { get => GetColor(ColorProperty); set => SetColor(ColorProperty, value); }
+        public Texture mainTexture { get => GetTexture(TextureProperty); set => SetTexture(TextureProperty, value); }
+
+        public bool HasProperty(string name) => m_Shader != null && m_Shader.Has(name);
+
+        public void SetTexture(string name, Texture value) => Set(m_TexNames, m_TexValues, name, value);
+        public Texture GetTexture(string name) => Get(m_TexNames, m_TexValues, name, null);
+        public void SetColor(string name, Color value) => Set(m_ColorNames, m_ColorValues, name, value);
+        // An unset main colour reads white, as the shaders default it; other colours read clear.
+        public Color GetColor(string name) => Get(m_ColorNames, m_ColorValues, name,
+            name == "_Color" || name == "_BaseColor" || name == "_FaceColor" ? Color.white : Color.clear);
+        public void SetFloat(string name, float value) => Set(m_FloatNames, m_FloatValues, name, value);
+        public float GetFloat(string name) => Get(m_FloatNames, m_FloatValues, name, 0f);
+
+        public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
+        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
+
+        private static void Set<T>(List<string> names, List<T> values, string name, T value)
+        {
+            int i = names.IndexOf(name);
+            if (i >= 0) values[i] = value;
+            else { names.Add(name); values.Add(value); }
+        }
+
+        private static T Get<T>(List<string> names, List<T> values, string name, T fallback)
+        {
+            int i = names.IndexOf(name);
+            return i >= 0 ? values[i] : fallback;
+        }
+    }
+
+    public class Texture : Object
+    {
+        protected Texture() { }
+        [SerializeField] internal int m_Width;
+        [SerializeField] internal int m_Height;
+        [SerializeField] private TextureWrapMode m_WrapMode;
+        [SerializeField] private FilterMode m_FilterMode = FilterMode.Bilinear;
+
+        public int width => m_Width;
+        public int height => m_Height;
+        public TextureWrapMode wrapMode { get => m_WrapMode; set => m_WrapMode = value; }
+        public FilterMode filterMode { get => m_FilterMode; set => m_FilterMode = value; }
+    }
+
+    public class Texture2D : Texture
+    {
+        [SerializeField] private TextureFormat m_Format;
+        [SerializeField] private bool m_MipChain;
+        [SerializeField] private Color32[] m_Pixels;
+
+        private Texture2D() { m_Pixels = new Color32[0]; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+        {
+            if (width < 0 || height < 0) throw new ArgumentException("Texture size can't be negative.");
+            m_Width = width;
+            m_Height = height;
+            m_Format = textureFormat;
+            m_MipChain = mipChain;
+            m_Pixels = new Color32[width * height];
+        }
+
+        public void SetPixels32(Color32[] colors)
+        {
+            if (colors == null) throw new ArgumentNullException(nameof(colors));
+            if (colors.Length != m_Pixels.Length)
+                throw new ArgumentException("SetPixels32 called with invalid number of pixels in the array");
+            Array.Copy(colors, m_Pixels, colors.Length);
+        }
+
+        public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
+
+        // Coordinates outside the texture repeat or clamp as its wrap mode says.
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (m_Pixels.Length > 0) m_Pixels[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)] = color;
+        }
+
+        public Color GetPixel(int x, int y)
+        {
+            if (m_Pixels.Length == 0) return Color.clear;
+            return m_Pixels[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)];
+        }
+
+        private int Wrap(int i, int size) => wrapMode == TextureWrapMode.Repeat ? ((i % size) + size) % size : Math.Max(0, Math.Min(size - 1, i));
+
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+    }
+
+    public class RenderTexture : Texture
+    {
+        [SerializeField] private int m_Depth;
+        [SerializeField] private RenderTextureFormat m_Format;
+        [SerializeField] private int m_AntiAliasing = 1;
+        private bool created;
+
+        private RenderTexture() { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        {
+            m_Width = width;
+            m_Height = height;
+            m_Depth = depth;
+            m_Format = format;
+        }
+
+        public int antiAliasing
+        {
+            get => m_AntiAliasing;
+            set
+            {
+                if (value != 1 && value != 2 && value != 4 && value != 8) throw new ArgumentException("antiAliasing must be 1, 2, 4 or 8.");
+                m_AntiAliasing = value;
+            }
+        }
+
+        public bool Create() => created = true;
+        public void Release() => created = false;
+        public bool IsCreated() => created;
+    }
+
+    public sealed class Mesh : Object
+    {
+        [Serializable]
+        private class SubMesh
+        {
+            [SerializeField] internal int[] triangles = new int[0];
+        }
+
+        [SerializeField] private Vector3[] m_Vertices = new Vector3[0];
+        [SerializeField] private Vector3[] m_Normals = new Vector3[0];
+        [SerializeField] private Color[] m_Colors = new Color[0];
+        [SerializeField] private List<SubMesh> m_SubMeshes = new List<SubMesh> { new SubMesh() };
+        [SerializeField] private Bounds m_Bounds;
+        [SerializeField] private IndexFormat m_IndexFormat;
+        [SerializeField] private bool m_Readable = true;
+
+        public Mesh() { }
+
+        public int vertexCount => m_Vertices.Length;
+        public int blendShapeCount => 0;
+        public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
+
+        public IndexFormat indexFormat
+        {
+            get => m_IndexFormat;
+            set
+            {
+                if (value == IndexFormat.UInt16 && m_Vertices.Length > 65535)
+                {
+                    Debug.LogError("Mesh '" + name + "' has more than 65535 vertices and can't use the 16 bit index format.");
+                    return;
+                }
+                m_IndexFormat = value;
+            }
+        }
+
+        public Vector3[] vertices
+        {
+            get => Readable() ? (Vector3[])m_Vertices.Clone() : new Vector3[0];
+            set => SetVertexArray(value == null ? new Vector3[0] : (Vector3[])value.Clone());
+        }
+
+        public Vector3[] normals
+        {
+            get => Readable() ? (Vector3[])m_Normals.Clone() : new Vector3[0];
+            set { if (SameSize(value, "normals")) m_Normals = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
+        }
+
+        public Color[] colors
+        {
+            get => Readable() ? (Color[])m_Colors.Clone() : new Color[0];
+            set { if (SameSize(value, "colors")) m_Colors = value == null ? new Color[0] : (Color[])value.Clone(); }
+        }
+
+        public void SetVertices(List<Vector3> inVertices) => SetVertexArray(inVertices == null ? new Vector3[0] : inVertices.ToArray());
+        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
+
+        private void SetVertexArray(Vector3[] v)
+        {
+            if (m_IndexFormat == IndexFormat.UInt16 && v.Length > 65535)
+            {
+                Debug.LogError("Mesh.vertices is too large. A mesh may not have more than 65535 vertices when using the 16 bit index format (mesh '" + name + "').");
+                return;
+            }
+            m_Vertices = v;
+            // Per-vertex data that no longer matches the vertex count is dropped.
+            if (m_Normals.Length != v.Length) m_Normals = new Vector3[0];
+            if (m_Colors.Length != v.Length) m_Colors = new Color[0];
+        }
+
+        private bool SameSize(Array value, string what)
+        {
+            if (value == null || value.Length == 0 || value.Length == m_Vertices.Length) return true;
+            Debug.LogError("Mesh." + what + " is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
+            return false;
+        }
+
+        private bool Readable()
+        {
+            if (!m_Readable) Debug.LogError("Not allowed to access the data of mesh '" + name + "' (it is no longer readable).");
+            return m_Readable;
+        }
+
+        public int subMeshCount
+        {
+            get => m_SubMeshes.Count;
+            set
+            {
+                if (value < 0) { Debug.LogError("Mesh.subMeshCount can't be negative."); return; }
+                while (m_SubMeshes.Count > value) m_SubMeshes.RemoveAt(m_SubMeshes.Count - 1);
+                while (m_SubMeshes.Count < value) m_SubMeshes.Add(new SubMesh());
+            }
+        }
+
+        public int[] triangles
+        {
+            get
+            {
+                if (!Readable()) return new int[0];
+                var all = new List<int>();
+                foreach (SubMesh s in m_SubMeshes) all.AddRange(s.triangles);
+                return all.ToArray();
+            }
+            set
+            {
+                subMeshCount = 1;
+                SetTriangles(value, 0, true);
+            }
+        }
+
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true)
+            => SetTriangles(triangles?.ToArray(), submesh, calculateBounds);
+
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
+        {
+            if (triangles == null) throw new ArgumentNullException(nameof(triangles));
+            if (submesh < 0 || submesh >= m_SubMeshes.Count)
+            {
+                Debug.LogError("Failed setting triangles. Submesh index is out of bounds.");
+                return;
+            }
+            if (triangles.Length % 3 != 0)
+            {
+                Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
+                return;
+            }
+            foreach (int i in triangles)
+            {
+                if (i < 0 || i >= m_Vertices.Length)
+                {
+                    Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: "
+                        + triangles.Length + ", VertexCount: " + m_Vertices.Length);
+                    return;
+                }
+            }
+            m_SubMeshes[submesh].triangles = (int[])triangles.Clone();
+            if (calculateBounds) RecalculateBounds();
+        }
+
+        public int[] GetTriangles(int submesh)
+        {
+            if (submesh < 0 || submesh >= m_SubMeshes.Count)
+            {
+                Debug.LogError("Failed getting triangles. Submesh index is out of bounds.");
+                return new int[0];
+            }
+            return Readable() ? (int[])m_SubMeshes[submesh].triangles.Clone() : new int[0];
+        }
+
+        public void RecalculateBounds()
+        {
+            if (m_Vertices.Length == 0) { m_Bounds = default; return; }
+            var b = new Bounds(m_Vertices[0], Vector3.zero);
+            foreach (Vector3 v in m_Vertices) b.Encapsulate(v);
+            m_Bounds = b;
+        }
+
+        // Each triangle adds its face normal, weighted by its area, to its three vertices.
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[m_Vertices.Length];
+            foreach (SubMesh s in m_SubMeshes)
+            {
+                int[] t = s.triangles;
+                for (int i = 0; i + 2 < t.Length; i += 3)
+                {
+                    Vector3 a = m_Vertices[t[i]], b = m_Vertices[t[i + 1]], c = m_Vertices[t[i + 2]];
+                    Vector3 face = Vector3.Cross(b - a, c - a); // length is twice the area
+                    n[t[i]] += face;
+                    n[t[i + 1]] += face;
+                    n[t[i + 2]] += face;
+                }
+            }
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].sqrMagnitude > 0f ? n[i].normalized : Vector3.zero;
+            m_Normals = n;
+        }
+
+        public void UploadMeshData(bool markNoLongerReadable)
+        {
+            if (markNoLongerReadable) m_Readable = false;
+        }
+
+        internal Mesh Copy()
+        {
+            var m = new Mesh
+            {
+                name = name + " Instance",
+                m_Vertices = (Vector3[])m_Vertices.Clone(),
+                m_Normals = (Vector3[])m_Normals.Clone(),
+                m_Colors = (Color[])m_Colors.Clone(),
+                m_SubMeshes = new List<SubMesh>(),
+                m_Bounds = m_Bounds,
+                m_IndexFormat = m_IndexFormat,
+                m_Readable = m_Readable,
+            };
+            foreach (SubMesh s in m_SubMeshes) m.m_SubMeshes.Add(new SubMesh { triangles = (int[])s.triangles.Clone() });
+            return m;
+        }
+    }
+
+    public class Renderer : Component
+    {
+        [SerializeField] private bool m_Enabled = true;
+        [SerializeField] private Material[] m_Materials = new Material[0];
+        [SerializeField] private ShadowCastingMode m_CastShadows = ShadowCastingMode.On;
+        [SerializeField] private bool m_ReceiveShadows = true;
+
+        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
+        public ShadowCastingMode shadowCastingMode { get => m_CastShadows; set => m_CastShadows = value; }
+        public bool receiveShadows { get => m_ReceiveShadows; set => m_ReceiveShadows = value; }
+
+        public Material sharedMaterial
+        {
+            get => m_Materials.Length > 0 ? m_Materials[0] : null;
+            set
+            {
+                if (m_Materials.Length == 0) m_Materials = new Material[1];
+                m_Materials[0] = value;
+            }
+        }
+
+        public Material[] sharedMaterials
+        {
+            get => (Material[])m_Materials.Clone();
+            set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone();
+        }
+
+        // World-space axis-aligned box around what the renderer draws.
+        public Bounds bounds
+        {
+            get
+            {
+                Transform t = transform;
+                if (this is SkinnedMeshRenderer skinned)
+                {
+                    Transform space = skinned.rootBone != null ? skinned.rootBone : t;
+                    return WorldBox(skinned.localBounds, space.localToWorldMatrix);
+                }
+                TMPro.TMP_Text text = GetComponent<TMPro.TMP_Text>();
+                if (text != null) return WorldBox(text.textBounds, t.localToWorldMatrix);
+                MeshFilter filter = this is MeshRenderer ? GetComponent<MeshFilter>() : null;
+                if (filter != null && filter.sharedMesh != null) return WorldBox(filter.sharedMesh.bounds, t.localToWorldMatrix);
+                return new Bounds(t.position, Vector3.zero);
+            }
+        }
+
+        // The box around the 8 corners of a local box pushed through a matrix.
+        internal static Bounds WorldBox(Bounds local, Matrix4x4 m)
+        {
+            Bounds b = default;
+            for (int c = 0; c < 8; c++)
+            {
+                Vector3 corner = local.center + Vector3.Scale(local.extents,
+                    new Vector3((c & 1) == 0 ? -1 : 1, (c & 2) == 0 ? -1 : 1, (c & 4) == 0 ? -1 : 1));
+                Vector3 p = m.MultiplyPoint3x4(corner);
+                if (c == 0) b = new Bounds(p, Vector3.zero);
+                else b.Encapsulate(p);
+            }
+            return b;
+        }
+    }
+
+    public class MeshRenderer : Renderer { }
+
+    public sealed class MeshFilter : Component
+    {
+        [SerializeField] private Mesh m_Mesh;
+        private bool ownsMesh; // not serialized: a copied filter shares the mesh until it asks for its own
+
+        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; ownsMesh = false; } }
+
+        // The filter's own instance of its mesh, made on first use.
+        public Mesh mesh
+        {
+            get
+            {
+                if (m_Mesh == null) m_Mesh = new Mesh();
+                else if (!ownsMesh) m_Mesh = m_Mesh.Copy();
+                ownsMesh = true;
+                return m_Mesh;
+            }
+            set => sharedMesh = value;
+        }
+    }
+
+    public class SkinnedMeshRenderer : Renderer
+    {
+        [SerializeField] private Mesh m_Mesh;
+        [SerializeField] private Transform[] m_Bones = new Transform[0];
+        [SerializeField] private Transform m_RootBone;
+        [SerializeField] private Bounds m_LocalBounds;
+        [SerializeField] private SkinQuality m_Quality;
+        [SerializeField] private bool m_UpdateWhenOffscreen;
+        [SerializeField] private List<float> m_BlendShapeWeights = new List<float>();
+
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
+        public Transform[] bones { get => (Transform[])m_Bones.Clone(); set => m_Bones = value == null ? new Transform[0] : (Transform[])value.Clone(); }
+        public Transform rootBone { get => m_RootBone; set => m_RootBone = value; }
+        public SkinQuality quality { get => m_Quality; set => m_Quality = value; }
+        public bool updateWhenOffscreen { get => m_UpdateWhenOffscreen; set => m_UpdateWhenOffscreen = value; }
+
+        // In the root bone's space (the renderer's own without one); the mesh's bounds until set.
+        public Bounds localBounds
+        {
+            get => m_LocalBounds.extents == Vector3.zero && m_LocalBounds.center == Vector3.zero && m_Mesh != null ? m_Mesh.bounds : m_LocalBounds;
+            set => m_LocalBounds = value;
+        }
+
+        public float GetBlendShapeWeight(int index) => index >= 0 && index < m_BlendShapeWeights.Count ? m_BlendShapeWeights[index] : 0f;
+
+        public void SetBlendShapeWeight(int index, float value)
+        {
+            if (index < 0) return;
+            while (m_BlendShapeWeights.Count <= index) m_BlendShapeWeights.Add(0f);
+            m_BlendShapeWeights[index] = value;
+        }
+    }
+
+    public sealed class Camera : Behaviour
+    {
+        [SerializeField] private bool m_Orthographic;
+        [SerializeField] private float m_OrthographicSize = 5f;
+        [SerializeField] private float m_NearClipPlane = 0.3f;
+        [SerializeField] private float m_FarClipPlane = 1000f;
+        [SerializeField] private float m_FieldOfView = 60f;
+        [SerializeField] private CameraClearFlags m_ClearFlags = CameraClearFlags.Skybox;
+        [SerializeField] private Color m_BackgroundColor = new Color(0.192f, 0.302f, 0.475f, 0f);
+        [SerializeField] private int m_CullingMask = -1;
+        [SerializeField] private float m_Depth;
+        [SerializeField] private bool m_AllowHDR = true;
+        [SerializeField] private bool m_AllowMSAA = true;
+        [SerializeField] private bool m_OcclusionCulling = true;
+        [SerializeField] private RenderTexture m_TargetTexture;
+
+        public bool orthographic { get => m_Orthographic; set => m_Orthographic = value; }
+        public float orthographicSize { get => m_OrthographicSize; set => m_OrthographicSize = value; }
+        public float nearClipPlane { get => m_NearClipPlane; set => m_NearClipPlane = value; }
+        public float farClipPlane { get => m_FarClipPlane; set => m_FarClipPlane = value; }
+        public float fieldOfView { get => m_FieldOfView; set => m_FieldOfView = value; }
+        public CameraClearFlags clearFlags { get => m_ClearFlags; set => m_ClearFlags = value; }
+        public Color backgroundColor { get => m_BackgroundColor; set => m_BackgroundColor = value; }
+        public int cullingMask { get => m_CullingMask; set => m_CullingMask = value; }
+        public float depth { get => m_Depth; set => m_Depth = value; }
+        public bool allowHDR { get => m_AllowHDR; set => m_AllowHDR = value; }
+        public bool allowMSAA { get => m_AllowMSAA; set => m_AllowMSAA = value; }
+        public bool useOcclusionCulling { get => m_OcclusionCulling; set => m_OcclusionCulling = value; }
+        public RenderTexture targetTexture { get => m_TargetTexture; set => m_TargetTexture = value; }
+        public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
+
+        public static Camera main
+        {
+            get
+            {
+                foreach (Camera c in FindObjectsByType<Camera>(FindObjectsSortMode.None))
+                    if (c.enabled && c.CompareTag("MainCamera")) return c;
+                return null;
+            }
+        }
+
+        public static Camera[] allCameras
+        {
+            get
+            {
+                var list = new List<Camera>();
+                foreach (Camera c in FindObjectsByType<Camera>(FindObjectsSortMode.None))
+                    if (c.enabled) list.Add(c);
+                return list.ToArray();
+            }
+        }
+    }
+
+    public sealed class Light : Behaviour
+    {
+        [SerializeField] private LightType m_Type = LightType.Point;
+        [SerializeField] private Color m_Color = Color.white;
+        [SerializeField] private float m_Range = 10f;
+        [SerializeField] private float m_Intensity = 1f;
+        [SerializeField] private LightShadows m_Shadows = LightShadows.None;
+
+        public LightType type { get => m_Type; set => m_Type = value; }
+        public Color color { get => m_Color; set => m_Color = value; }
+        public float range { get => m_Range; set => m_Range = value; }
+        public float intensity { get => m_Intensity; set => m_Intensity = value; }
+        public LightShadows shadows { get => m_Shadows; set => m_Shadows = value; }
+    }
+}

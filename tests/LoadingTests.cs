@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+namespace BrilaNex.Tests
+{
+    public class LoadingTests
+    {
+        [Fact]
+        public void LoadWritesEverySettingAndReadsTheUsersValues()
+        {
+            Host.Load("[Pocket Compasses]\nEnemyCompassPrice = 7\n");
+            string cfg = File.ReadAllText(Host.ConfigPath);
+            foreach (string section in new[] { "[All-Seeing Monocle]", "[Pocket Compasses]", "[Decoy Bear]" })
+                Assert.Contains(section, cfg);
+            Assert.Contains("ExtractionCompassPrice = 2", cfg);
+            Assert.Equal(7, Settings.EnemyCompassPriceK.Value);
+            string log = Host.Take();
+            foreach (string item in new[] { "Pocket Enemy Compass", "Pocket Extraction Compass", "All-Seeing Monocle", "Decoy Bear" })
+                Assert.Contains(item + " registered.", log);
+            Assert.Equal(4, ShopManager.ItemsForSale.Count);
+        }
+
+        [Fact]
+        public void AnItemSwitchedOffIsNeitherBuiltNorRegistered()
+        {
+            Host.Load("[Decoy Bear]\nEnabled = false\n");
+            Assert.Contains("Decoy Bear is switched off in the config.", Host.Take());
+            Assert.DoesNotContain(ShopManager.ItemsForSale, a => a.item.itemName == "Decoy Bear");
+            Assert.Equal(3, ShopManager.ItemsForSale.Count);
+        }
+
+        [Fact]
+        public void ABuilderThatFailsIsLoggedAndTheOthersStillLoad()
+        {
+            Host.Load();
+            MethodInfo register = typeof(Plugin).GetMethod("Register", BindingFlags.NonPublic | BindingFlags.Static);
+            register.Invoke(null, new object[] { "Broken Thing", (Func<GameObject>)(() => throw new InvalidOperationException("boom")) });
+            register.Invoke(null, new object[] { "Empty Thing", (Func<GameObject>)(() => null) });
+            string log = Host.Take();
+            Assert.Contains("Building the Broken Thing failed: System.InvalidOperationException: boom", log);
+            Assert.Contains("Empty Thing could not be built; it will not be available.", log);
+            Assert.Equal(4, ShopManager.ItemsForSale.Count);
+        }
+    }
+}
