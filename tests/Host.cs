@@ -17,7 +17,7 @@ namespace BrilaNex.Tests
     /// </summary>
     internal static class Host
     {
-        private static readonly string Folder = Path.Combine(Path.GetTempPath(), "brilanex-tests");
+        private static readonly string Folder = Path.Combine(Path.GetTempPath(), "brilanex-tests-" + Environment.ProcessId);
         internal static StringWriter Log = new StringWriter();
 
         internal static string ConfigPath => Path.Combine(Folder, "BepInEx", "config", "BrilaNex.cfg");

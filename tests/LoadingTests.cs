@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -21,6 +22,21 @@ namespace BrilaNex.Tests
             foreach (string item in new[] { "Pocket Enemy Compass", "Pocket Extraction Compass", "All-Seeing Monocle", "Decoy Bear" })
                 Assert.Contains(item + " registered.", log);
             Assert.Equal(4, ShopManager.ItemsForSale.Count);
+        }
+
+        [Fact]
+        public void TheShopOffersEachItemAtItsConfiguredPrice()
+        {
+            // A price below 1 is clamped to $1K; the shop shows value x 4.
+            Host.Load("[All-Seeing Monocle]\nPrice = 9\n\n[Decoy Bear]\nPrice = 0\n");
+            var shop = ShopManager.ItemsForSale.ToDictionary(a => a.item.itemName, a => a.item);
+            Assert.Equal("$9K", ShopManager.PriceText(shop["All-Seeing Monocle"]));
+            Assert.Equal("$1K", ShopManager.PriceText(shop["Decoy Bear"]));
+            Assert.Equal("$5K", ShopManager.PriceText(shop["Pocket Enemy Compass"]));
+            Assert.Equal("$2K", ShopManager.PriceText(shop["Pocket Extraction Compass"]));
+            Assert.Equal(SemiFunc.itemType.gun, shop["All-Seeing Monocle"].itemType);
+            Assert.Equal(SemiFunc.itemType.tracker, shop["Decoy Bear"].itemType);
+            Assert.Contains("nearest unfinished extraction point", shop["Pocket Extraction Compass"].description);
         }
 
         [Fact]
