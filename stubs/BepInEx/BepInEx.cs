@@ -50,8 +50,7 @@ namespace BepInEx
     {
         protected BaseUnityPlugin()
         {
-            var meta = GetType().GetCustomAttribute<BepInPlugin>()
-                ?? throw new InvalidOperationException(GetType().FullName + " has no [BepInPlugin] attribute.");
+            var meta = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
         }
@@ -72,8 +71,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        public void LogDebug(object data) => Write("Debug", data);
-        public void LogMessage(object data) => Write("Message", data);
 
         private void Write(string level, object data) => Console.Out.WriteLine($"[{level,-7}:{SourceName}] {data}");
     }
@@ -90,7 +87,7 @@ namespace BepInEx.Configuration
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
-            ConfigFilePath = configPath ?? throw new ArgumentNullException(nameof(configPath));
+            ConfigFilePath = configPath;
             _owner = ownerMetadata;
             if (File.Exists(configPath)) Read();
             if (saveOnInit) Save();
@@ -103,12 +100,9 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
-            if (!ValueText.Supports(typeof(T)))
-                throw new ArgumentException("Setting type " + typeof(T).Name + " is not supported.", nameof(T));
             var def = new ConfigDefinition(section, key);
             if (_entries.TryGetValue(def, out var existing))
-                return existing as ConfigEntry<T>
-                    ?? throw new InvalidOperationException($"{def} is already bound as {existing.SettingType.Name}.");
+                return (ConfigEntry<T>)existing;
 
             var entry = new ConfigEntry<T>(this, def, defaultValue, configDescription ?? new ConfigDescription(""));
             if (_orphans.TryGetValue(def, out var raw))
@@ -173,8 +167,8 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition(string section, string key)
         {
-            Section = section ?? throw new ArgumentNullException(nameof(section));
-            Key = key ?? throw new ArgumentNullException(nameof(key));
+            Section = section;
+            Key = key;
         }
 
         public string Section { get; }
@@ -188,7 +182,6 @@ namespace BepInEx.Configuration
 
     internal interface IConfigEntry
     {
-        Type SettingType { get; }
         object BoxedValue { get; }
         void WriteDescription(StringBuilder sb);
     }
@@ -223,8 +216,6 @@ namespace BepInEx.Configuration
             set => Value = (T)value;
         }
 
-        Type IConfigEntry.SettingType => typeof(T);
-
         // Ranges clamp; a value the check still rejects after Clamp (e.g. not in a list) becomes the default.
         internal void SetWithoutSaving(T value)
         {
@@ -246,8 +237,6 @@ namespace BepInEx.Configuration
             sb.AppendLine("# Default value: " + ValueText.Write(DefaultValue));
             if (Description.AcceptableValues != null)
                 sb.AppendLine(Description.AcceptableValues.ToDescriptionString());
-            else if (typeof(T).IsEnum)
-                sb.AppendLine("# Acceptable values: " + string.Join(", ", Enum.GetNames(typeof(T))));
         }
     }
 
@@ -275,8 +264,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue == null || maxValue == null) throw new ArgumentNullException();
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue must be lower than maxValue.");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -303,8 +290,6 @@ namespace BepInEx.Configuration
     {
         public AcceptableValueList(params T[] acceptableValues)
         {
-            if (acceptableValues == null || acceptableValues.Length == 0)
-                throw new ArgumentException("At least one acceptable value is needed.", nameof(acceptableValues));
             AcceptableValues = acceptableValues;
         }
 
@@ -322,9 +307,6 @@ namespace BepInEx.Configuration
     // How values are written to and read from the .cfg file (invariant culture).
     internal static class ValueText
     {
-        public static bool Supports(Type t)
-            => t == typeof(bool) || t == typeof(int) || t == typeof(float) || t == typeof(string) || t.IsEnum;
-
         public static string Write(object value)
         {
             switch (value)
@@ -343,7 +325,6 @@ namespace BepInEx.Configuration
             if (t == typeof(bool) && bool.TryParse(text, out var b)) { value = b; return true; }
             if (t == typeof(int) && int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i)) { value = i; return true; }
             if (t == typeof(float) && float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var f)) { value = f; return true; }
-            if (t.IsEnum && Enum.TryParse(t, text, true, out var e)) { value = e; return true; }
             return false;
         }
     }

@@ -15,9 +15,6 @@ namespace UnityEngine
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            if (lengthSamples <= 0) throw new ArgumentException("Length of created clip must be larger than 0");
-            if (channels <= 0) throw new ArgumentException("Number of channels in created clip must be greater than 0");
-            if (frequency <= 0) throw new ArgumentException("Frequency in created clip must be greater than 0");
             return new AudioClip
             {
                 name = name,
@@ -36,21 +33,12 @@ namespace UnityEngine
         // data holds interleaved samples; whatever runs past the clip's end is left out.
         public bool SetData(float[] data, int offsetSamples)
         {
-            if (data == null) throw new ArgumentNullException(nameof(data));
             if (offsetSamples < 0 || offsetSamples >= m_Samples) return false;
             int start = offsetSamples * m_Channels;
             Array.Copy(data, 0, m_Data, start, Math.Min(data.Length, m_Data.Length - start));
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (offsetSamples < 0 || offsetSamples >= m_Samples) return false;
-            int start = offsetSamples * m_Channels;
-            Array.Copy(m_Data, start, data, 0, Math.Min(data.Length, m_Data.Length - start));
-            return true;
-        }
     }
 
     public sealed class AudioSource : Behaviour
@@ -60,8 +48,6 @@ namespace UnityEngine
         [SerializeField] private float m_Pitch = 1f;
         [SerializeField] private bool m_Loop;
         [SerializeField] private float m_SpatialBlend;
-        [SerializeField] private float m_MinDistance = 1f;
-        [SerializeField] private float m_MaxDistance = 500f;
         // Not serialized: a copy starts silent.
         private bool playing;
         private float startTime;
@@ -71,8 +57,6 @@ namespace UnityEngine
         public float pitch { get => m_Pitch; set => m_Pitch = value; }
         public bool loop { get => m_Loop; set => m_Loop = value; }
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
-        public float minDistance { get => m_MinDistance; set => m_MinDistance = Math.Max(0f, value); }
-        public float maxDistance { get => m_MaxDistance; set => m_MaxDistance = Math.Max(0f, value); }
 
         // A disabled source, or one on an inactive object, does not play.
         public void Play()

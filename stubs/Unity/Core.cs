@@ -84,12 +84,6 @@ namespace UnityEngine
             }
             return found.ToArray();
         }
-
-        public static T FindFirstObjectByType<T>() where T : Object
-        {
-            T[] all = FindObjectsByType<T>(FindObjectsSortMode.None);
-            return all.Length > 0 ? all[0] : null;
-        }
     }
 
     public class ScriptableObject : Object
@@ -283,7 +277,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_LocalPosition; set => m_LocalPosition = value; }
         public Quaternion localRotation { get => m_LocalRotation; set => m_LocalRotation = value; }
         public Vector3 localScale { get => m_LocalScale; set => m_LocalScale = value; }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => m_LocalRotation = Quaternion.Euler(value); }
 
         public Transform parent { get => parentValue; set => SetParent(value, true); }
         public Transform root => parentValue == null ? this : parentValue.root;
@@ -319,7 +312,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r)
@@ -327,8 +319,6 @@ namespace UnityEngine
             position = p;
             rotation = r;
         }
-
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
 
         public void SetParent(Transform p) => SetParent(p, true);
 
@@ -397,7 +387,6 @@ namespace UnityEngine
             return false;
         }
 
-        public int GetSiblingIndex() => parentValue != null ? parentValue.children.IndexOf(this) : 0;
         public void SetAsLastSibling()
         {
             if (parentValue == null) return;
@@ -522,12 +511,6 @@ namespace UnityEngine
 
         public static string LayerToName(int layer) => names.TryGetValue(layer, out string n) ? n : "";
 
-        public static int NameToLayer(string layerName)
-        {
-            foreach (var kv in names)
-                if (kv.Value == layerName) return kv.Key;
-            return -1;
-        }
     }
 
     /// <summary>The game's content, as the game ships it; the game stand-in fills it.</summary>

@@ -1,5 +1,4 @@
-// Stand-in for UnityEngine.Events: UnityEvent with its persistent (serialized, switchable) listeners and its
-// runtime listeners.
+// Stand-in for UnityEngine.Events: UnityEvent with its persistent (serialized, switchable) listeners.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -7,8 +6,6 @@ using System.Runtime.ExceptionServices;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-
     public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
 
     [Serializable]
@@ -23,8 +20,6 @@ namespace UnityEngine.Events
         }
 
         [SerializeField] private List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
-        // Listeners added from code are not serialized, so a copy has none.
-        private readonly List<UnityAction> runtime = new List<UnityAction>();
 
         public UnityEvent() { }
 
@@ -32,15 +27,9 @@ namespace UnityEngine.Events
             => m_PersistentCalls.Add(new PersistentCall { m_Target = target, m_MethodName = methodName });
 
         public int GetPersistentEventCount() => m_PersistentCalls.Count;
-        public Object GetPersistentTarget(int index) => m_PersistentCalls[index].m_Target;
-        public string GetPersistentMethodName(int index) => m_PersistentCalls[index].m_MethodName;
         public void SetPersistentListenerState(int index, UnityEventCallState state) => m_PersistentCalls[index].m_CallState = state;
 
-        public void AddListener(UnityAction call) { if (call != null) runtime.Add(call); }
-        public void RemoveListener(UnityAction call) => runtime.Remove(call);
-        public void RemoveAllListeners() => runtime.Clear();
-
-        // The persistent calls that are on and whose target lives, then the runtime listeners.
+        // The persistent calls that are on and whose target lives.
         public void Invoke()
         {
             foreach (PersistentCall call in m_PersistentCalls.ToArray())
@@ -51,7 +40,6 @@ namespace UnityEngine.Events
                 try { method.Invoke(call.m_Target, null); }
                 catch (TargetInvocationException e) when (e.InnerException != null) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
             }
-            foreach (UnityAction action in runtime.ToArray()) action();
         }
 
         private static MethodInfo Find(Type type, string name)

@@ -40,14 +40,6 @@ namespace UnityEngine
         }
 
         // Blends linearly between the keys around time, holding the end keys beyond them.
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            if (m_ColorKeys.Length > 0)
-                c = Blend(m_ColorKeys, time, k => k.time, k => k.color, Color.Lerp);
-            c.a = m_AlphaKeys.Length > 0 ? Blend(m_AlphaKeys, time, k => k.time, k => k.alpha, Mathf.Lerp) : 1f;
-            return c;
-        }
 
         private static T[] Sorted<T>(T[] keys, Func<T, float> time)
         {
@@ -82,8 +74,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { m_ConstantMin = 0f; m_ConstantMax = constant; m_TwoConstants = false; }
             public MinMaxCurve(float min, float max) { m_ConstantMin = min; m_ConstantMax = max; m_TwoConstants = true; }
 
-            public float constantMin { get => m_ConstantMin; set => m_ConstantMin = value; }
-            public float constantMax { get => m_ConstantMax; set => m_ConstantMax = value; }
             internal float Largest => m_TwoConstants ? Math.Max(m_ConstantMin, m_ConstantMax) : m_ConstantMax;
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
@@ -168,18 +158,6 @@ namespace UnityEngine
         // A looping system plays until stopped; a single shot until its last particle has died.
         public bool isPlaying => playing && (m_Loop || Time.time < playTime + m_Duration + m_StartLifetime.Largest);
 
-        public int particleCount
-        {
-            get
-            {
-                if (!playing || !m_EmissionEnabled) return 0;
-                if (!m_Loop && Time.time >= playTime + m_StartLifetime.Largest) return 0;
-                float total = 0f;
-                foreach (Burst b in m_Bursts) total += b.count.Largest;
-                return (int)Math.Min(Math.Max(0f, total), m_MaxParticles);
-            }
-        }
-
         public struct MainModule
         {
             private readonly ParticleSystem s;
@@ -205,13 +183,7 @@ namespace UnityEngine
 
             public bool enabled { get => s.m_EmissionEnabled; set => s.m_EmissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.m_RateOverTime; set => s.m_RateOverTime = value; }
-            public int burstCount
-            {
-                get => s.m_Bursts.Length;
-                set => Array.Resize(ref s.m_Bursts, Math.Max(0, value));
-            }
             public void SetBursts(Burst[] bursts) => s.m_Bursts = bursts == null ? new Burst[0] : (Burst[])bursts.Clone();
-            public Burst GetBurst(int index) => s.m_Bursts[index];
         }
 
         public struct ShapeModule

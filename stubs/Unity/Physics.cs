@@ -88,10 +88,8 @@ namespace UnityEngine
     public class MeshCollider : Collider
     {
         [SerializeField] private Mesh m_Mesh;
-        [SerializeField] private bool m_Convex;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-        public bool convex { get => m_Convex; set => m_Convex = value; }
         internal override Bounds? LocalBox => m_Mesh != null ? m_Mesh.bounds : (Bounds?)null;
     }
 
@@ -101,15 +99,9 @@ namespace UnityEngine
         [SerializeField] private Vector3 m_Velocity;
         [SerializeField] private Vector3 m_AngularVelocity;
         [SerializeField] private bool m_IsKinematic;
-        [SerializeField] private bool m_UseGravity = true;
         [SerializeField] private Vector3 m_CenterOfMass;
 
-        public float mass { get => m_Mass; set => m_Mass = Math.Max(1e-7f, value); }
         public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
-        public Vector3 angularVelocity { get => m_AngularVelocity; set => m_AngularVelocity = value; }
-        public bool isKinematic { get => m_IsKinematic; set => m_IsKinematic = value; }
-        public bool useGravity { get => m_UseGravity; set => m_UseGravity = value; }
-        public Vector3 centerOfMass { get => m_CenterOfMass; set => m_CenterOfMass = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(m_CenterOfMass);
 
         // Forces have no effect on a kinematic body.

@@ -73,7 +73,6 @@ namespace UnityEngine
         public Material(Shader shader) { m_Shader = shader; }
         public Material(Material source)
         {
-            if (source == null) throw new ArgumentNullException(nameof(source));
             name = source.name;
             m_Shader = source.m_Shader;
             m_RenderQueue = source.m_RenderQueue;
@@ -99,22 +98,17 @@ namespace UnityEngine
         private string ColorProperty => HasProperty("_Color") || !HasProperty("_BaseColor") ? "_Color" : "_BaseColor";
         private string TextureProperty => HasProperty("_MainTex") || !HasProperty("_BaseMap") ? "_MainTex" : "_BaseMap";
         public Color color { get => GetColor(ColorProperty); set => SetColor(ColorProperty, value); }
-        public Texture mainTexture { get => GetTexture(TextureProperty); set => SetTexture(TextureProperty, value); }
 
         public bool HasProperty(string name) => m_Shader != null && m_Shader.Has(name);
 
         public void SetTexture(string name, Texture value) => Set(m_TexNames, m_TexValues, name, value);
-        public Texture GetTexture(string name) => Get(m_TexNames, m_TexValues, name, null);
         public void SetColor(string name, Color value) => Set(m_ColorNames, m_ColorValues, name, value);
         // An unset main colour reads white, as the shaders default it; other colours read clear.
         public Color GetColor(string name) => Get(m_ColorNames, m_ColorValues, name,
             name == "_Color" || name == "_BaseColor" || name == "_FaceColor" ? Color.white : Color.clear);
         public void SetFloat(string name, float value) => Set(m_FloatNames, m_FloatValues, name, value);
-        public float GetFloat(string name) => Get(m_FloatNames, m_FloatValues, name, 0f);
 
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
 
         private static void Set<T>(List<string> names, List<T> values, string name, T value)
         {
@@ -141,50 +135,23 @@ namespace UnityEngine
         public int width => m_Width;
         public int height => m_Height;
         public TextureWrapMode wrapMode { get => m_WrapMode; set => m_WrapMode = value; }
-        public FilterMode filterMode { get => m_FilterMode; set => m_FilterMode = value; }
     }
 
     public class Texture2D : Texture
     {
-        [SerializeField] private TextureFormat m_Format;
-        [SerializeField] private bool m_MipChain;
-        [SerializeField] private Color32[] m_Pixels;
+        [SerializeField] private Color32[] m_Pixels = new Color32[0];
 
-        private Texture2D() { m_Pixels = new Color32[0]; }
+        private Texture2D() { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            if (width < 0 || height < 0) throw new ArgumentException("Texture size can't be negative.");
             m_Width = width;
             m_Height = height;
-            m_Format = textureFormat;
-            m_MipChain = mipChain;
             m_Pixels = new Color32[width * height];
         }
 
-        public void SetPixels32(Color32[] colors)
-        {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            if (colors.Length != m_Pixels.Length)
-                throw new ArgumentException("SetPixels32 called with invalid number of pixels in the array");
-            Array.Copy(colors, m_Pixels, colors.Length);
-        }
+        public void SetPixels32(Color32[] colors) => Array.Copy(colors, m_Pixels, Math.Min(colors.Length, m_Pixels.Length));
 
-        public Color32[] GetPixels32() => (Color32[])m_Pixels.Clone();
-
-        // Coordinates outside the texture repeat or clamp as its wrap mode says.
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (m_Pixels.Length > 0) m_Pixels[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            if (m_Pixels.Length == 0) return Color.clear;
-            return m_Pixels[Wrap(y, m_Height) * m_Width + Wrap(x, m_Width)];
-        }
-
-        private int Wrap(int i, int size) => wrapMode == TextureWrapMode.Repeat ? ((i % size) + size) % size : Math.Max(0, Math.Min(size - 1, i));
-
+        // The pixels are kept as they are; there is no GPU copy to send them to.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
     }
 
@@ -192,7 +159,7 @@ namespace UnityEngine
     {
         [SerializeField] private int m_Depth;
         [SerializeField] private RenderTextureFormat m_Format;
-        [SerializeField] private int m_AntiAliasing = 1;
+        public int antiAliasing = 1;
         private bool created;
 
         private RenderTexture() { }
@@ -204,168 +171,46 @@ namespace UnityEngine
             m_Format = format;
         }
 
-        public int antiAliasing
-        {
-            get => m_AntiAliasing;
-            set
-            {
-                if (value != 1 && value != 2 && value != 4 && value != 8) throw new ArgumentException("antiAliasing must be 1, 2, 4 or 8.");
-                m_AntiAliasing = value;
-            }
-        }
-
         public bool Create() => created = true;
         public void Release() => created = false;
-        public bool IsCreated() => created;
     }
 
     public sealed class Mesh : Object
     {
-        [Serializable]
-        private class SubMesh
-        {
-            [SerializeField] internal int[] triangles = new int[0];
-        }
-
         [SerializeField] private Vector3[] m_Vertices = new Vector3[0];
         [SerializeField] private Vector3[] m_Normals = new Vector3[0];
         [SerializeField] private Color[] m_Colors = new Color[0];
-        [SerializeField] private List<SubMesh> m_SubMeshes = new List<SubMesh> { new SubMesh() };
+        [SerializeField] private List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
         [SerializeField] private Bounds m_Bounds;
         [SerializeField] private IndexFormat m_IndexFormat;
-        [SerializeField] private bool m_Readable = true;
 
-        public Mesh() { }
-
-        public int vertexCount => m_Vertices.Length;
         public int blendShapeCount => 0;
         public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
-
-        public IndexFormat indexFormat
-        {
-            get => m_IndexFormat;
-            set
-            {
-                if (value == IndexFormat.UInt16 && m_Vertices.Length > 65535)
-                {
-                    Debug.LogError("Mesh '" + name + "' has more than 65535 vertices and can't use the 16 bit index format.");
-                    return;
-                }
-                m_IndexFormat = value;
-            }
-        }
-
-        public Vector3[] vertices
-        {
-            get => Readable() ? (Vector3[])m_Vertices.Clone() : new Vector3[0];
-            set => SetVertexArray(value == null ? new Vector3[0] : (Vector3[])value.Clone());
-        }
-
-        public Vector3[] normals
-        {
-            get => Readable() ? (Vector3[])m_Normals.Clone() : new Vector3[0];
-            set { if (SameSize(value, "normals")) m_Normals = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
-        }
-
-        public Color[] colors
-        {
-            get => Readable() ? (Color[])m_Colors.Clone() : new Color[0];
-            set { if (SameSize(value, "colors")) m_Colors = value == null ? new Color[0] : (Color[])value.Clone(); }
-        }
-
-        public void SetVertices(List<Vector3> inVertices) => SetVertexArray(inVertices == null ? new Vector3[0] : inVertices.ToArray());
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-
-        private void SetVertexArray(Vector3[] v)
-        {
-            if (m_IndexFormat == IndexFormat.UInt16 && v.Length > 65535)
-            {
-                Debug.LogError("Mesh.vertices is too large. A mesh may not have more than 65535 vertices when using the 16 bit index format (mesh '" + name + "').");
-                return;
-            }
-            m_Vertices = v;
-            // Per-vertex data that no longer matches the vertex count is dropped.
-            if (m_Normals.Length != v.Length) m_Normals = new Vector3[0];
-            if (m_Colors.Length != v.Length) m_Colors = new Color[0];
-        }
-
-        private bool SameSize(Array value, string what)
-        {
-            if (value == null || value.Length == 0 || value.Length == m_Vertices.Length) return true;
-            Debug.LogError("Mesh." + what + " is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
-            return false;
-        }
-
-        private bool Readable()
-        {
-            if (!m_Readable) Debug.LogError("Not allowed to access the data of mesh '" + name + "' (it is no longer readable).");
-            return m_Readable;
-        }
+        public IndexFormat indexFormat { get => m_IndexFormat; set => m_IndexFormat = value; }
+        public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])value.Clone(); }
+        public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])value.Clone(); }
+        public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])value.Clone(); }
 
         public int subMeshCount
         {
             get => m_SubMeshes.Count;
             set
             {
-                if (value < 0) { Debug.LogError("Mesh.subMeshCount can't be negative."); return; }
                 while (m_SubMeshes.Count > value) m_SubMeshes.RemoveAt(m_SubMeshes.Count - 1);
-                while (m_SubMeshes.Count < value) m_SubMeshes.Add(new SubMesh());
+                while (m_SubMeshes.Count < value) m_SubMeshes.Add(new int[0]);
             }
         }
 
-        public int[] triangles
-        {
-            get
-            {
-                if (!Readable()) return new int[0];
-                var all = new List<int>();
-                foreach (SubMesh s in m_SubMeshes) all.AddRange(s.triangles);
-                return all.ToArray();
-            }
-            set
-            {
-                subMeshCount = 1;
-                SetTriangles(value, 0, true);
-            }
-        }
+        public void SetVertices(List<Vector3> inVertices) => m_Vertices = inVertices.ToArray();
+        public void SetNormals(List<Vector3> inNormals) => m_Normals = inNormals.ToArray();
 
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true)
-            => SetTriangles(triangles?.ToArray(), submesh, calculateBounds);
+            => SetTriangles(triangles.ToArray(), submesh, calculateBounds);
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
         {
-            if (triangles == null) throw new ArgumentNullException(nameof(triangles));
-            if (submesh < 0 || submesh >= m_SubMeshes.Count)
-            {
-                Debug.LogError("Failed setting triangles. Submesh index is out of bounds.");
-                return;
-            }
-            if (triangles.Length % 3 != 0)
-            {
-                Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
-                return;
-            }
-            foreach (int i in triangles)
-            {
-                if (i < 0 || i >= m_Vertices.Length)
-                {
-                    Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: "
-                        + triangles.Length + ", VertexCount: " + m_Vertices.Length);
-                    return;
-                }
-            }
-            m_SubMeshes[submesh].triangles = (int[])triangles.Clone();
+            m_SubMeshes[submesh] = (int[])triangles.Clone();
             if (calculateBounds) RecalculateBounds();
-        }
-
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= m_SubMeshes.Count)
-            {
-                Debug.LogError("Failed getting triangles. Submesh index is out of bounds.");
-                return new int[0];
-            }
-            return Readable() ? (int[])m_SubMeshes[submesh].triangles.Clone() : new int[0];
         }
 
         public void RecalculateBounds()
@@ -380,9 +225,8 @@ namespace UnityEngine
         public void RecalculateNormals()
         {
             var n = new Vector3[m_Vertices.Length];
-            foreach (SubMesh s in m_SubMeshes)
+            foreach (int[] t in m_SubMeshes)
             {
-                int[] t = s.triangles;
                 for (int i = 0; i + 2 < t.Length; i += 3)
                 {
                     Vector3 a = m_Vertices[t[i]], b = m_Vertices[t[i + 1]], c = m_Vertices[t[i + 2]];
@@ -392,31 +236,12 @@ namespace UnityEngine
                     n[t[i + 2]] += face;
                 }
             }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].sqrMagnitude > 0f ? n[i].normalized : Vector3.zero;
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_Normals = n;
         }
 
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-            if (markNoLongerReadable) m_Readable = false;
-        }
-
-        internal Mesh Copy()
-        {
-            var m = new Mesh
-            {
-                name = name + " Instance",
-                m_Vertices = (Vector3[])m_Vertices.Clone(),
-                m_Normals = (Vector3[])m_Normals.Clone(),
-                m_Colors = (Color[])m_Colors.Clone(),
-                m_SubMeshes = new List<SubMesh>(),
-                m_Bounds = m_Bounds,
-                m_IndexFormat = m_IndexFormat,
-                m_Readable = m_Readable,
-            };
-            foreach (SubMesh s in m_SubMeshes) m.m_SubMeshes.Add(new SubMesh { triangles = (int[])s.triangles.Clone() });
-            return m;
-        }
+        // Nothing is sent to a GPU here, so the data stays readable either way.
+        public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
     public class Renderer : Component
@@ -486,22 +311,8 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         [SerializeField] private Mesh m_Mesh;
-        private bool ownsMesh; // not serialized: a copied filter shares the mesh until it asks for its own
 
-        public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; ownsMesh = false; } }
-
-        // The filter's own instance of its mesh, made on first use.
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_Mesh == null) m_Mesh = new Mesh();
-                else if (!ownsMesh) m_Mesh = m_Mesh.Copy();
-                ownsMesh = true;
-                return m_Mesh;
-            }
-            set => sharedMesh = value;
-        }
+        public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
     }
 
     public class SkinnedMeshRenderer : Renderer

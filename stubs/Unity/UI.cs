@@ -29,7 +29,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class CanvasScaler : MonoBehaviour
     {
-        public Vector2 referenceResolution = new Vector2(800f, 600f);
     }
 
     [RequireComponent(typeof(RectTransform))]
