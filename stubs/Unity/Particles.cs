@@ -1,5 +1,5 @@
-// Stand-in for Unity's particle system: its modules keep their values, Play/Stop keep time, and the particle
-// count follows the bursts and the start lifetime. No particle is simulated or drawn.
+// Stand-in for Unity's particle system: its modules keep their values and Play/Stop keep time. No particle
+// is simulated or drawn.
 using System;
 
 namespace UnityEngine
@@ -39,25 +39,11 @@ namespace UnityEngine
             this.alphaKeys = alphaKeys;
         }
 
-        // Blends linearly between the keys around time, holding the end keys beyond them.
-
         private static T[] Sorted<T>(T[] keys, Func<T, float> time)
         {
             var copy = keys == null ? new T[0] : (T[])keys.Clone();
             Array.Sort(copy, (a, b) => time(a).CompareTo(time(b)));
             return copy;
-        }
-
-        private static V Blend<K, V>(K[] keys, float t, Func<K, float> time, Func<K, V> value, Func<V, V, float, V> lerp)
-        {
-            if (t <= time(keys[0])) return value(keys[0]);
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (t > time(keys[i])) continue;
-                float span = time(keys[i]) - time(keys[i - 1]);
-                return lerp(value(keys[i - 1]), value(keys[i]), span > 0f ? (t - time(keys[i - 1])) / span : 1f);
-            }
-            return value(keys[keys.Length - 1]);
         }
     }
 
@@ -151,9 +137,6 @@ namespace UnityEngine
             playing = true;
             playTime = Time.time;
         }
-
-        // Stops and clears: nothing is left alive.
-        public void Stop() => playing = false;
 
         // A looping system plays until stopped; a single shot until its last particle has died.
         public bool isPlaying => playing && (m_Loop || Time.time < playTime + m_Duration + m_StartLifetime.Largest);
