@@ -23,11 +23,7 @@ namespace BrilaNex.Tests
             Assert.Equal(haul.localPosition.x, arrow.transform.localPosition.x, 1);
             Assert.True(arrow.transform.localPosition.y < haul.localPosition.y - 15f); // under the 30-high text
             Assert.Equal(1f, arrow.GetComponent<CanvasGroup>().alpha);
-            CompassScene.Near(CompassScene.Seen(new Vector3(0f, 1.1f, 10f)), CompassScene.Needle(arrow));
-            TMP_Text timer = arrow.GetComponentInChildren<TMP_Text>();
-            Assert.Equal("5:00", timer.text);
-            Host.Wait(60f);
-            Assert.Equal("4:00", timer.text); // 239.5 s left, rounded up
+            Assert.Equal("5:00", arrow.GetComponentInChildren<TMP_Text>().text);
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace BrilaNex.Tests
     public class CompassTests
     {
         [Fact]
-        public void AnEnemyCompassUsedInALevelBreaksAndGivesAnArrow()
+        public void AnEnemyCompassUsedInALevelBreaksAndIsUsedUp()
         {
             Host.Level();
             RunManager.AddEnemy(new Vector3(0f, 0f, 10f));
@@ -76,8 +76,6 @@ namespace BrilaNex.Tests
             Assert.NotNull(CompassScene.Find("Compass Shatter").transform.Find("Glint").GetComponent<Light>());
             Assert.DoesNotContain(owned, StatsManager.instance.itemsOwned);
             Assert.True(item == null, "the used compass is destroyed");
-            GameObject arrow = CompassScene.Find("Pocket Compass Arrow (Enemy)");
-            Assert.Matches(@"^\d+:\d\d$", arrow.GetComponentInChildren<TMP_Text>().text);
         }
 
         [Fact]

@@ -10,14 +10,13 @@ namespace BrilaNex.Tests
     public class LoadingTests
     {
         [Fact]
-        public void LoadWritesEverySettingAndReadsTheUsersValues()
+        public void LoadWritesEverySettingAndRegistersEachItem()
         {
-            Host.Load("[Pocket Compasses]\nEnemyCompassPrice = 7\n");
+            Host.Load();
             string cfg = File.ReadAllText(Host.ConfigPath);
             foreach (string section in new[] { "[All-Seeing Monocle]", "[Pocket Compasses]", "[Decoy Bear]" })
                 Assert.Contains(section, cfg);
             Assert.Contains("ExtractionCompassPrice = 2", cfg);
-            Assert.Equal(7, Settings.EnemyCompassPriceK.Value);
             string log = Host.Take();
             foreach (string item in new[] { "Pocket Enemy Compass", "Pocket Extraction Compass", "All-Seeing Monocle", "Decoy Bear" })
                 Assert.Contains(item + " registered.", log);

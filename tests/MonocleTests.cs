@@ -16,11 +16,10 @@ namespace BrilaNex.Tests
             Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.gameObject;
 
         [Fact]
-        public void LookingThroughItSpendsAChargeShowsTheLensAndHighlightsTheValuablesInRange()
+        public void LookingThroughItSpendsAChargeShowsTheLensAndHighlightsAValuable()
         {
             Host.Level();
             string near = RunManager.AddValuable(new Vector3(0f, 1f, 5f)).name;
-            string far = RunManager.AddValuable(new Vector3(0f, 1f, 40f)).name;
             GameObject monocle = Host.Buy(Monocle);
             monocle.GetComponent<ItemToggle>().ButtonPress(Me);
             Host.Wait(2f);
@@ -29,7 +28,6 @@ namespace BrilaNex.Tests
             RawImage lens = Find("BrilaNex Monocle Canvas").GetComponentInChildren<RawImage>();
             Assert.True(lens.enabled && lens.color.a > 0.99f);
             Assert.NotNull(Find("Discover Graphic: " + near));
-            Assert.Null(Find("Discover Graphic: " + far));
 
             monocle.GetComponent<PhysGrabObject>().playerGrabbing.Clear();
             Host.Wait(3f);

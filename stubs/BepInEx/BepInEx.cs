@@ -29,16 +29,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public static class Paths
@@ -104,7 +97,7 @@ namespace BepInEx.Configuration
             if (_entries.TryGetValue(def, out var existing))
                 return (ConfigEntry<T>)existing;
 
-            var entry = new ConfigEntry<T>(this, def, defaultValue, configDescription ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(defaultValue, configDescription ?? new ConfigDescription(""));
             if (_orphans.TryGetValue(def, out var raw))
             {
                 _orphans.Remove(def);
@@ -177,7 +170,6 @@ namespace BepInEx.Configuration
         public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
         public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
-        public override string ToString() => Section + "." + Key;
     }
 
     internal interface IConfigEntry
@@ -188,33 +180,20 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : IConfigEntry
     {
-        private readonly ConfigFile _file;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
+        internal ConfigEntry(T defaultValue, ConfigDescription description)
         {
-            _file = file;
-            Definition = definition;
             DefaultValue = defaultValue;
             Description = description;
             SetWithoutSaving(defaultValue);
         }
 
-        public ConfigDefinition Definition { get; }
         public ConfigDescription Description { get; }
         public T DefaultValue { get; }
 
-        public T Value
-        {
-            get => _value;
-            set { SetWithoutSaving(value); _file.Save(); }
-        }
-
-        public object BoxedValue
-        {
-            get => _value;
-            set => Value = (T)value;
-        }
+        public T Value => _value;
+        public object BoxedValue => _value;
 
         // Ranges clamp; a value the check still rejects after Clamp (e.g. not in a list) becomes the default.
         internal void SetWithoutSaving(T value)

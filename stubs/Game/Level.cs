@@ -8,6 +8,10 @@ using ScopePartitioningLibrary;
 using TMPro;
 using UnityEngine;
 
+// Private fields such as PlayerAvatar.isDisabled, EnemyParent.Enemy and Enemy.Health are read, and set here, through
+// reflection, as the plug-in reads them.
+#pragma warning disable CS0169, CS0649
+
 public static class SemiFunc
 {
     public enum itemType { drone, healthPack, gun, tracker }
@@ -191,7 +195,6 @@ public class EnemyDirector : MonoBehaviour
         {
             Enemy enemy = parent != null ? parent.SpawnedEnemy : null;
             if (enemy == null || enemy.Dead || Vector3.Distance(enemy.CenterTransform.position, position) > radius) continue;
-            enemy.investigatePoint = position;
             enemy.investigating = true;
             sent++;
         }
@@ -211,7 +214,6 @@ public class EnemyParent : MonoBehaviour
 public class Enemy : MonoBehaviour
 {
     public Transform CenterTransform;
-    public Vector3 investigatePoint;
     public bool investigating;
     [SerializeField] private EnemyHealth Health;
 
@@ -246,7 +248,7 @@ public class EnemyHealth : MonoBehaviour
 
 public class ExtractionPoint : MonoBehaviour
 {
-    public enum State { Idle, Active, Complete }
+    public enum State { Idle, Complete }
 
     private State currentState;
     private bool isShop;

@@ -21,7 +21,7 @@ namespace Photon.Pun
 {
     using Photon.Realtime;
 
-    public enum RpcTarget { All, Others, MasterClient, AllBuffered, OthersBuffered, AllViaServer, AllBufferedViaServer }
+    public enum RpcTarget { All, Others, MasterClient, OthersBuffered }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class PunRPC : Attribute { }
@@ -29,12 +29,10 @@ namespace Photon.Pun
     public struct PhotonMessageInfo
     {
         public readonly Player Sender;
-        public readonly PhotonView photonView;
 
         public PhotonMessageInfo(Player player, int timestamp, PhotonView view)
         {
             Sender = player;
-            photonView = view;
         }
     }
 

@@ -37,7 +37,6 @@ namespace ScopePartitioningLibrary
         public ProxySettings Settings { get; private set; }
         public int ViewId { get; private set; }
         public int Health { get; private set; }
-        public int MaxHealth { get; private set; }
         public bool Alive { get; private set; }
         public event EventHandler<ProxyHit> Hurt;
 
@@ -59,7 +58,6 @@ namespace ScopePartitioningLibrary
 
         public void SetHealth(int health, int max)
         {
-            MaxHealth = max;
             Health = Mathf.Clamp(health, 0, max);
         }
 

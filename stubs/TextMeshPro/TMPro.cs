@@ -16,7 +16,7 @@ namespace TMPro
         BottomLeft = 1025, Bottom = 1026, BottomRight = 1028,
     }
 
-    public enum TextWrappingModes { NoWrap = 0, Normal = 1, PreserveWhitespace = 2, PreserveWhitespaceNoWrap = 3 }
+    public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
 
     public abstract class TMP_Text : MaskableGraphic
     {

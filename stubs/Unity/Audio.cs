@@ -26,8 +26,6 @@ namespace UnityEngine
         }
 
         public int samples => m_Samples;
-        public int channels => m_Channels;
-        public int frequency => m_Frequency;
         public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
 
         // data holds interleaved samples; whatever runs past the clip's end is left out.
@@ -46,7 +44,6 @@ namespace UnityEngine
         [SerializeField] private AudioClip m_Clip;
         [SerializeField] private float m_Volume = 1f;
         [SerializeField] private float m_Pitch = 1f;
-        [SerializeField] private bool m_Loop;
         [SerializeField] private float m_SpatialBlend;
         // Not serialized: a copy starts silent.
         private bool playing;
@@ -55,7 +52,6 @@ namespace UnityEngine
         public AudioClip clip { get => m_Clip; set => m_Clip = value; }
         public float volume { get => m_Volume; set => m_Volume = Mathf.Clamp01(value); }
         public float pitch { get => m_Pitch; set => m_Pitch = value; }
-        public bool loop { get => m_Loop; set => m_Loop = value; }
         public float spatialBlend { get => m_SpatialBlend; set => m_SpatialBlend = Mathf.Clamp01(value); }
 
         // A disabled source, or one on an inactive object, does not play.
@@ -72,13 +68,13 @@ namespace UnityEngine
 
         public void Stop() => playing = false;
 
-        // Until the clip has run its length at this pitch (pitch 0 never ends), or forever when looping.
+        // Until the clip has run its length at this pitch (pitch 0 never ends).
         public bool isPlaying
         {
             get
             {
                 if (!playing || m_Clip == null || !isActiveAndEnabled) return false;
-                if (m_Loop || m_Pitch == 0f) return true;
+                if (m_Pitch == 0f) return true;
                 return Time.time < startTime + m_Clip.length / Math.Abs(m_Pitch);
             }
         }

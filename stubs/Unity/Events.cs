@@ -6,7 +6,7 @@ using System.Runtime.ExceptionServices;
 
 namespace UnityEngine.Events
 {
-    public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
+    public enum UnityEventCallState { Off = 0, RuntimeOnly = 2 }
 
     [Serializable]
     public class UnityEvent

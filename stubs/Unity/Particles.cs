@@ -1,12 +1,11 @@
-// Stand-in for Unity's particle system: its modules keep their values and Play/Stop keep time. No particle
-// is simulated or drawn.
+// Stand-in for Unity's particle system: its modules keep their values. No particle is simulated or drawn.
 using System;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, Donut = 17, Rectangle = 18 }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4 }
+    public enum ParticleSystemRenderMode { Billboard }
 
     [Serializable]
     public struct GradientColorKey
@@ -55,12 +54,9 @@ namespace UnityEngine
         {
             [SerializeField] private float m_ConstantMin;
             [SerializeField] private float m_ConstantMax;
-            [SerializeField] private bool m_TwoConstants;
 
-            public MinMaxCurve(float constant) { m_ConstantMin = 0f; m_ConstantMax = constant; m_TwoConstants = false; }
-            public MinMaxCurve(float min, float max) { m_ConstantMin = min; m_ConstantMax = max; m_TwoConstants = true; }
-
-            internal float Largest => m_TwoConstants ? Math.Max(m_ConstantMin, m_ConstantMax) : m_ConstantMax;
+            public MinMaxCurve(float constant) { m_ConstantMin = 0f; m_ConstantMax = constant; }
+            public MinMaxCurve(float min, float max) { m_ConstantMin = min; m_ConstantMax = max; }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -119,10 +115,6 @@ namespace UnityEngine
         [SerializeField] private float m_Dampen;
         [SerializeField] private MinMaxCurve m_Limit = 1f;
 
-        // Not serialized: a copy starts stopped.
-        private bool playing;
-        private float playTime;
-
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
         public ShapeModule shape => new ShapeModule(this);
@@ -130,16 +122,8 @@ namespace UnityEngine
         public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule(this);
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule(this);
 
-        // A system on an inactive object does not start.
-        public void Play()
-        {
-            if (gameObject == null || !gameObject.activeInHierarchy) return;
-            playing = true;
-            playTime = Time.time;
-        }
-
-        // A looping system plays until stopped; a single shot until its last particle has died.
-        public bool isPlaying => playing && (m_Loop || Time.time < playTime + m_Duration + m_StartLifetime.Largest);
+        // Nothing is emitted, so there is nothing to start.
+        public void Play() { }
 
         public struct MainModule
         {

@@ -1,6 +1,5 @@
-// Stand-in for Unity's physics components: colliders with their shapes and world bounds, and rigidbodies whose
-// velocities forces change. Nothing is simulated: no gravity, no contacts, no motion.
-using System;
+// Stand-in for Unity's physics components: colliders with their shapes, and rigidbodies whose velocities forces
+// change. Nothing is simulated: no gravity, no contacts, no motion.
 
 namespace UnityEngine
 {
@@ -17,18 +16,6 @@ namespace UnityEngine
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public bool isTrigger { get => m_IsTrigger; set => m_IsTrigger = value; }
         public PhysicsMaterial sharedMaterial { get => m_Material; set => m_Material = value; }
-
-        // The shape's box in the collider's own space; null when it has none.
-        internal virtual Bounds? LocalBox => null;
-
-        public virtual Bounds bounds
-        {
-            get
-            {
-                Bounds? local = LocalBox;
-                return local.HasValue ? Renderer.WorldBox(local.Value, transform.localToWorldMatrix) : new Bounds(transform.position, Vector3.zero);
-            }
-        }
     }
 
     public class BoxCollider : Collider
@@ -38,7 +25,6 @@ namespace UnityEngine
 
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public Vector3 size { get => m_Size; set => m_Size = value; }
-        internal override Bounds? LocalBox => new Bounds(m_Center, m_Size);
     }
 
     public class SphereCollider : Collider
@@ -48,17 +34,6 @@ namespace UnityEngine
 
         public Vector3 center { get => m_Center; set => m_Center = value; }
         public float radius { get => m_Radius; set => m_Radius = value; }
-
-        // A sphere stays round: its radius grows with the largest axis of the scale.
-        public override Bounds bounds
-        {
-            get
-            {
-                Vector3 s = transform.lossyScale;
-                float scale = Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
-                return new Bounds(transform.TransformPoint(m_Center), Vector3.one * (2f * Math.Abs(m_Radius) * scale));
-            }
-        }
     }
 
     public class CapsuleCollider : Collider
@@ -73,16 +48,6 @@ namespace UnityEngine
         public float height { get => m_Height; set => m_Height = value; }
         // The axis it lies along: 0 x, 1 y, 2 z.
         public int direction { get => m_Direction; set => m_Direction = value; }
-
-        internal override Bounds? LocalBox
-        {
-            get
-            {
-                Vector3 size = Vector3.one * (2f * m_Radius);
-                size[Mathf.Clamp(m_Direction, 0, 2)] = Math.Max(m_Height, 2f * m_Radius);
-                return new Bounds(m_Center, size);
-            }
-        }
     }
 
     public class MeshCollider : Collider
@@ -90,7 +55,6 @@ namespace UnityEngine
         [SerializeField] private Mesh m_Mesh;
 
         public Mesh sharedMesh { get => m_Mesh; set => m_Mesh = value; }
-        internal override Bounds? LocalBox => m_Mesh != null ? m_Mesh.bounds : (Bounds?)null;
     }
 
     public class Rigidbody : Component
@@ -98,23 +62,15 @@ namespace UnityEngine
         [SerializeField] private float m_Mass = 1f;
         [SerializeField] private Vector3 m_Velocity;
         [SerializeField] private Vector3 m_AngularVelocity;
-        [SerializeField] private bool m_IsKinematic;
-        [SerializeField] private Vector3 m_CenterOfMass;
 
-        public Vector3 velocity { get => m_Velocity; set => m_Velocity = value; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(m_CenterOfMass);
+        public Vector3 velocity => m_Velocity;
+        // The centre of mass is the body's origin.
+        public Vector3 worldCenterOfMass => transform.position;
 
-        // Forces have no effect on a kinematic body.
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (!m_IsKinematic) m_Velocity += Change(force, mode);
-        }
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => m_Velocity += Change(force, mode);
 
         // The mass stands in for the inertia tensor.
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (!m_IsKinematic) m_AngularVelocity += Change(torque, mode);
-        }
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => m_AngularVelocity += Change(torque, mode);
 
         private Vector3 Change(Vector3 f, ForceMode mode)
         {

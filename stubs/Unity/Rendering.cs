@@ -6,34 +6,31 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, RGB565 = 4, Default = 7, ARGBFloat = 11, RFloat = 14, DefaultHDR = 9, R8 = 16 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R8 = 63, RGBAHalf = 17, RGBAFloat = 20 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None }
+    public enum SkinQuality { Auto = 0 }
 
     [Flags]
-    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
+    public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, EmissiveIsBlack = 4 }
 
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, Shader> known = new Dictionary<string, Shader>();
         internal readonly string[] properties;
-        internal readonly int queue;
 
-        private Shader(string name, int queue, params string[] properties)
+        private Shader(string name, params string[] properties)
         {
             this.name = name;
-            this.queue = queue;
             this.properties = properties;
         }
 
@@ -41,12 +38,10 @@ namespace UnityEngine
         {
             foreach (Shader s in new[]
             {
-                new Shader("Standard", 2000, "_Color", "_MainTex", "_BumpMap", "_MetallicGlossMap", "_EmissionColor", "_EmissionMap", "_OcclusionMap", "_Metallic", "_Glossiness"),
-                new Shader("Sprites/Default", 3000, "_MainTex", "_Color"),
-                new Shader("Unlit/Color", 2000, "_Color"),
-                new Shader("UI/Default", 3000, "_MainTex", "_Color"),
-                new Shader("TextMeshPro/Distance Field", 3000, "_FaceColor", "_MainTex"),
-                new Shader("Game/Lit", 2000, "_BaseColor", "_BaseMap", "_BumpMap", "_MetallicGlossMap", "_EmissionColor", "_EmissionMap", "_OcclusionMap", "_Metallic", "_Smoothness"),
+                new Shader("Standard", "_Color", "_MainTex", "_BumpMap", "_MetallicGlossMap", "_EmissionColor", "_EmissionMap", "_OcclusionMap", "_Metallic", "_Glossiness"),
+                new Shader("Sprites/Default", "_MainTex", "_Color"),
+                new Shader("Unlit/Color", "_Color"),
+                new Shader("Game/Lit", "_BaseColor", "_BaseMap", "_BumpMap", "_MetallicGlossMap", "_EmissionColor", "_EmissionMap", "_OcclusionMap", "_Metallic", "_Smoothness"),
             })
                 known[s.name] = s;
         }
@@ -59,7 +54,7 @@ namespace UnityEngine
     public class Material : Object
     {
         [SerializeField] private Shader m_Shader;
-        [SerializeField] private int m_RenderQueue = -1; // -1: the shader's queue
+        [SerializeField] private int m_RenderQueue = -1; // -1: the shader's own
         [SerializeField] private MaterialGlobalIlluminationFlags m_GIFlags = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
         [SerializeField] private List<string> m_TexNames = new List<string>();
         [SerializeField] private List<Texture> m_TexValues = new List<Texture>();
@@ -87,25 +82,17 @@ namespace UnityEngine
         }
 
         public Shader shader { get => m_Shader; set => m_Shader = value; }
-        public int renderQueue
-        {
-            get => m_RenderQueue >= 0 ? m_RenderQueue : (m_Shader != null ? m_Shader.queue : 2000);
-            set => m_RenderQueue = value;
-        }
+        public int renderQueue { set => m_RenderQueue = value; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get => m_GIFlags; set => m_GIFlags = value; }
 
         // The main colour is _Color, or _BaseColor on shaders that have that instead.
         private string ColorProperty => HasProperty("_Color") || !HasProperty("_BaseColor") ? "_Color" : "_BaseColor";
-        private string TextureProperty => HasProperty("_MainTex") || !HasProperty("_BaseMap") ? "_MainTex" : "_BaseMap";
-        public Color color { get => GetColor(ColorProperty); set => SetColor(ColorProperty, value); }
+        public Color color { set => SetColor(ColorProperty, value); }
 
         public bool HasProperty(string name) => m_Shader != null && m_Shader.Has(name);
 
         public void SetTexture(string name, Texture value) => Set(m_TexNames, m_TexValues, name, value);
         public void SetColor(string name, Color value) => Set(m_ColorNames, m_ColorValues, name, value);
-        // An unset main colour reads white, as the shaders default it; other colours read clear.
-        public Color GetColor(string name) => Get(m_ColorNames, m_ColorValues, name,
-            name == "_Color" || name == "_BaseColor" || name == "_FaceColor" ? Color.white : Color.clear);
         public void SetFloat(string name, float value) => Set(m_FloatNames, m_FloatValues, name, value);
 
         public void EnableKeyword(string keyword) { if (!m_Keywords.Contains(keyword)) m_Keywords.Add(keyword); }
@@ -116,24 +103,13 @@ namespace UnityEngine
             if (i >= 0) values[i] = value;
             else { names.Add(name); values.Add(value); }
         }
-
-        private static T Get<T>(List<string> names, List<T> values, string name, T fallback)
-        {
-            int i = names.IndexOf(name);
-            return i >= 0 ? values[i] : fallback;
-        }
     }
 
     public class Texture : Object
     {
         protected Texture() { }
-        [SerializeField] internal int m_Width;
-        [SerializeField] internal int m_Height;
         [SerializeField] private TextureWrapMode m_WrapMode;
-        [SerializeField] private FilterMode m_FilterMode = FilterMode.Bilinear;
 
-        public int width => m_Width;
-        public int height => m_Height;
         public TextureWrapMode wrapMode { get => m_WrapMode; set => m_WrapMode = value; }
     }
 
@@ -144,8 +120,6 @@ namespace UnityEngine
         private Texture2D() { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            m_Width = width;
-            m_Height = height;
             m_Pixels = new Color32[width * height];
         }
 
@@ -157,22 +131,14 @@ namespace UnityEngine
 
     public class RenderTexture : Texture
     {
-        [SerializeField] private int m_Depth;
-        [SerializeField] private RenderTextureFormat m_Format;
         public int antiAliasing = 1;
-        private bool created;
 
         private RenderTexture() { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
-        {
-            m_Width = width;
-            m_Height = height;
-            m_Depth = depth;
-            m_Format = format;
-        }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { }
 
-        public bool Create() => created = true;
-        public void Release() => created = false;
+        // There is no GPU to hold it.
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public sealed class Mesh : Object
@@ -185,15 +151,13 @@ namespace UnityEngine
         [SerializeField] private IndexFormat m_IndexFormat;
 
         public int blendShapeCount => 0;
-        public Bounds bounds { get => m_Bounds; set => m_Bounds = value; }
-        public IndexFormat indexFormat { get => m_IndexFormat; set => m_IndexFormat = value; }
-        public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])value.Clone(); }
-        public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])value.Clone(); }
+        public Bounds bounds => m_Bounds;
+        public IndexFormat indexFormat { set => m_IndexFormat = value; }
+        public Vector3[] normals => (Vector3[])m_Normals.Clone();
+        public Color[] colors { set => m_Colors = (Color[])value.Clone(); }
 
         public int subMeshCount
         {
-            get => m_SubMeshes.Count;
             set
             {
                 while (m_SubMeshes.Count > value) m_SubMeshes.RemoveAt(m_SubMeshes.Count - 1);

@@ -2,7 +2,7 @@
 // what a graphic would show (colour, texture, alpha) is kept for the host to read.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     [RequireComponent(typeof(RectTransform))]
     public class Canvas : Behaviour
@@ -18,10 +18,7 @@ namespace UnityEngine
         public bool blocksRaycasts = true;
     }
 
-    public class Sprite : Object
-    {
-        public Texture2D texture;
-    }
+    public class Sprite : Object { }
 }
 
 namespace UnityEngine.UI
