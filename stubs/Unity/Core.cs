@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -22,7 +22,7 @@ namespace UnityEngine
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
     }
 
-    public partial class Object
+    public class Object
     {
         private static int lastId;
         private readonly int id = --lastId;
@@ -90,7 +90,7 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
-    public partial class Component : Object
+    public class Component : Object
     {
         internal GameObject owner;
         // Life cycle marks: Awake has run, Start has run, OnEnable has run without OnDisable since.
@@ -131,7 +131,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour { }
 
-    public sealed partial class GameObject : Object
+    public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         private string objectName;
@@ -260,7 +260,7 @@ namespace UnityEngine
         }
     }
 
-    public partial class Transform : Component, IEnumerable
+    public class Transform : Component, IEnumerable
     {
         [SerializeField] private Vector3 m_LocalPosition;
         [SerializeField] private Quaternion m_LocalRotation = Quaternion.identity;
@@ -349,6 +349,13 @@ namespace UnityEngine
                 children.Add(child);
             }
             old.children.Clear();
+        }
+
+        // Takes the parent with no life cycle calls, for a copy that is still being put together.
+        internal void SetParentQuietly(Transform p)
+        {
+            parentValue = p;
+            p.children.Add(this);
         }
 
         // Forgets the parent without any life cycle calls (the object is being destroyed).
@@ -471,7 +478,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     public static class Screen
@@ -500,7 +506,6 @@ namespace UnityEngine
         };
 
         public static string LayerToName(int layer) => names.TryGetValue(layer, out string n) ? n : "";
-
     }
 
     /// <summary>The game's content, as the game ships it; the game stand-in fills it.</summary>
@@ -542,7 +547,6 @@ namespace UnityEngine
             Time.deltaTime = seconds;
             Time.time += seconds;
             Time.unscaledTime += seconds;
-            Time.frameCount++;
             List<MonoBehaviour> scripts = LiveScripts();
             foreach (MonoBehaviour m in scripts)
             {
@@ -812,15 +816,6 @@ namespace UnityEngine
             object clone = Activator.CreateInstance(type, true);
             CopyFields(value, clone, map);
             return clone;
-        }
-    }
-
-    public partial class Transform
-    {
-        internal void SetParentQuietly(Transform p)
-        {
-            parentValue = p;
-            p.children.Add(this);
         }
     }
 }
