@@ -37,14 +37,16 @@ namespace BrilaNex
             rig.transform.position = new Vector3(0f, -5000f - 25f * (count++ % 40), 0f);
             CompassArrow3D compass = rig.AddComponent<CompassArrow3D>();
             // One material is shared by all arrows; colour comes from per-vertex colours written
-            // in Point.
+            // in Point. It writes depth, so the arrow's near faces hide its far ones whatever order
+            // the faces are drawn in.
             if (material == null)
             {
-                Shader sprite = Shader.Find("Sprites/Default");
-                material = new Material(sprite != null ? sprite : Shader.Find("Unlit/Color"))
+                Shader colored = Shader.Find("Hidden/Internal-Colored");
+                material = new Material(colored != null ? colored : Shader.Find("Unlit/Color"))
                 {
                     name = "HMP Compass Arrow",
                 };
+                material.SetFloat("_ZWrite", 1f);
             }
             GameObject a = new GameObject("Arrow") { layer = layer };
             a.transform.SetParent(rig.transform, false);

@@ -90,7 +90,15 @@ namespace BrilaNex
                 MeshRenderer mr = child.AddComponent<MeshRenderer>();
                 mr.sharedMaterials = r.sharedMaterials;
                 mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                grow(r.bounds);
+                // A listed piece may be switched off or inactive, and then reports empty bounds at
+                // the world origin, so the corners of its mesh are grown by instead.
+                if (r.enabled && r.gameObject.activeInHierarchy) grow(r.bounds);
+                else
+                {
+                    Bounds mb = mf.sharedMesh.bounds;
+                    for (int i = 0; i < 8; i++)
+                        grow(new Bounds(r.transform.TransformPoint(mb.center + Vector3.Scale(mb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1))), Vector3.zero));
+                }
             }
             int count = pieces.childCount;
 

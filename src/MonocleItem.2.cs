@@ -355,8 +355,9 @@ namespace BrilaNex
                 // Switched on while it is put down is not the player looking through it.
                 && (physGrabObject == null || physGrabObject.grabbedLocal);
             // When the charge is already spent there is nothing to look through,
-            // so the view is not started.
-            if (should && !localActive && ChargesLeft <= 0)
+            // so the view is not started, unless the host here has just switched it
+            // on, spending the last charge on this view.
+            if (should && !localActive && ChargesLeft <= 0 && !hostActive)
             {
                 should = false;
             }

@@ -352,8 +352,9 @@ public class MonocleItem : MonoBehaviour
             && SemiFunc.RunIsLevel()
             && (physGrabObject == null || physGrabObject.grabbedLocal);   // Only while held here
 
-        // Not started with no charge left.
-        if (on && !localActive && ChargesLeft <= 0) on = false;
+        // Not started with no charge left, unless the host here has just switched it on, spending
+        // the last charge on this view.
+        if (on && !localActive && ChargesLeft <= 0 && !hostActive) on = false;
 
         if (on == localActive)
             return;

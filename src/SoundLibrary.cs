@@ -16,7 +16,7 @@ internal static class SoundLibrary
     private static readonly Dictionary<string, AudioClip> cache = new Dictionary<string, AudioClip>();
 
     /// <summary>
-    /// The clip for a sound, named by its path and file name, e.g. <c>"Enemies/iris_sight.wav"</c>. Reads
+    /// The clip for a sound, named by its path and file name, e.g. <c>"decoy_bear_love.pcm"</c>. Reads
     /// the mod's own sound from its embedded file.
     /// </summary>
     internal static AudioClip Get(string file)

@@ -164,14 +164,16 @@ namespace BrilaNex.Tests
         public void TheEmblemSettingsAreHonoured()
         {
             CompassScene.FreshRobe();
-            Host.Level("[Pocket Compasses]\nHideRobeParts = hands\nRobeYaw = 90\nExtractionScreenParts = tube\n");
-            RunManager.AddExtraction(new Vector3(6f, 0f, -8f), false, false);
+            Host.Level("[Pocket Compasses]\nHideRobeParts = hands\nRobeYaw = 90\nExtractionScreenParts = tube, counter\n");
+            ExtractionPoint point = RunManager.AddExtraction(new Vector3(6f, 0f, -8f), false, false);
+            // A listed piece is taken even while it is switched off.
+            point.GetComponentsInChildren<Renderer>().First(r => r.name == "Counter Backing").enabled = false;
             GameObject enemy = Host.Buy(CompassScene.Enemy), extraction = Host.Buy(CompassScene.Extraction);
             Host.Wait(0.1f);
 
             Assert.Equal(new[] { "Robe Body" }, Drawn(enemy, "Little Robe"));
             Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 90f, 0f), Part(enemy, "Little Robe").localRotation) < 0.1f);
-            Assert.Equal(new[] { "Extraction Tube" }, Drawn(extraction, ScreenCopy));
+            Assert.Equal(new[] { "Counter Backing", "Extraction Tube" }, Drawn(extraction, ScreenCopy));
         }
 
         [Fact]

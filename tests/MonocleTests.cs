@@ -72,6 +72,14 @@ namespace BrilaNex.Tests
             Host.Wait(0.1f);
             Assert.False(toggle.toggleState);
             Assert.Contains("All-Seeing Monocle: switched off (no charge left).", Host.Take());
+
+            // The last charge, spent as it switches on, still opens the view.
+            battery.batteryLife = 100f / 3f;
+            Host.Wait(0.5f);
+            toggle.ButtonPress(Me);
+            Host.Wait(1f);
+            Assert.Contains("All-Seeing Monocle: a charge used, 0 left.", Host.Take());
+            Assert.NotNull(Find("BrilaNex Monocle Canvas"));
         }
 
         [Fact]

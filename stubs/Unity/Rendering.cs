@@ -41,6 +41,7 @@ namespace UnityEngine
                 new Shader("Standard", "_Color", "_MainTex", "_BumpMap", "_MetallicGlossMap", "_EmissionColor", "_EmissionMap", "_OcclusionMap", "_Metallic", "_Glossiness"),
                 new Shader("Sprites/Default", "_MainTex", "_Color"),
                 new Shader("Unlit/Color", "_Color"),
+                new Shader("Hidden/Internal-Colored", "_Color", "_ZWrite"),
                 new Shader("Game/Lit", "_BaseColor", "_BaseMap", "_BumpMap", "_MetallicGlossMap", "_EmissionColor", "_EmissionMap", "_OcclusionMap", "_Metallic", "_Smoothness"),
             })
                 known[s.name] = s;
@@ -235,11 +236,13 @@ namespace UnityEngine
             set => m_Materials = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
-        // World-space axis-aligned box around what the renderer draws.
+        // World-space axis-aligned box around what the renderer draws; empty at the world origin
+        // while the renderer is off or its object inactive, as Unity gives it.
         public Bounds bounds
         {
             get
             {
+                if (!m_Enabled || !gameObject.activeInHierarchy) return new Bounds(Vector3.zero, Vector3.zero);
                 Transform t = transform;
                 if (this is SkinnedMeshRenderer skinned)
                 {
