@@ -18,7 +18,7 @@ namespace BrilaNex
         {
             // Set on the first counted corner, which then seeds the bounds; with no qualifying
             // mesh the result stays default, a zero-size box at the origin.
-            bool first = false;
+            bool seeded = false;
             Bounds bounds = default(Bounds);
             Matrix4x4 toLocal = root.worldToLocalMatrix;
             foreach (MeshFilter mf in root.GetComponentsInChildren<MeshFilter>(true))
@@ -38,7 +38,7 @@ namespace BrilaNex
                     Vector3 corner = local.center + Vector3.Scale(local.extents, new Vector3(
                         (c & 1) == 0 ? -1 : 1, (c & 2) == 0 ? -1 : 1, (c & 4) == 0 ? -1 : 1));
                     Vector3 p = m.MultiplyPoint3x4(corner);
-                    if (!first) { bounds = new Bounds(p, Vector3.zero); first = true; }
+                    if (!seeded) { bounds = new Bounds(p, Vector3.zero); seeded = true; }
                     else bounds.Encapsulate(p);
                 }
             }

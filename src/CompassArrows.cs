@@ -384,12 +384,12 @@ namespace BrilaNex
                 if (b.size.y <= 0f || float.IsNaN(b.size.y) || b.size.y > 100000f)
                     continue;
 
-                var pos = text.transform;
+                var textTransform = text.transform;
 
                 // Maps the text's bottom and top edge centres into host space, so the anchor and
                 // unit are in the units the arrows are positioned in.
-                var bottom = host.InverseTransformPoint(pos.TransformPoint(new Vector3(b.center.x, b.min.y, 0f)));
-                var top = host.InverseTransformPoint(pos.TransformPoint(new Vector3(b.center.x, b.max.y, 0f)));
+                var bottom = host.InverseTransformPoint(textTransform.TransformPoint(new Vector3(b.center.x, b.min.y, 0f)));
+                var top = host.InverseTransformPoint(textTransform.TransformPoint(new Vector3(b.center.x, b.max.y, 0f)));
 
                 if (!have || bottom.y < bottomMost.y)
                 {
@@ -469,7 +469,7 @@ namespace BrilaNex
         /// Gives the countdown the font asset the HUD text already uses, when a haul or goal
         /// text is there.
         /// </summary>
-        private static void TMP_Font(TMP_Text t)
+        private static void UseHudFont(TMP_Text t)
         {
             TMP_FontAsset f = null;
 
@@ -543,7 +543,7 @@ namespace BrilaNex
             timeRect.anchorMin = timeRect.anchorMax = new Vector2(0.5f, 0f);
             timeRect.pivot = new Vector2(0.5f, 0.5f);
             e.timer = time.AddComponent<TextMeshProUGUI>();
-            TMP_Font(e.timer);
+            UseHudFont(e.timer);
             e.timer.alignment = TextAlignmentOptions.Center;
             e.timer.textWrappingMode = TextWrappingModes.NoWrap;
             e.timer.raycastTarget = false;

@@ -44,7 +44,7 @@ internal static class CompassTargets
     internal static string Describe(Kind kind) => kind == Kind.Enemy ? "enemy" : "extraction point";
 
     /// <summary>
-    /// "second" holds the best squared distance so far. float.MaxValue means nothing qualified, and
+    /// "bestSquared" holds the best squared distance so far. float.MaxValue means nothing qualified, and
     /// then false is returned with target left at default.
     /// </summary>
     private static bool NearestEnemy(Vector3 from, out Vector3 best)
@@ -53,7 +53,7 @@ internal static class CompassTargets
         var director = EnemyDirector.instance;
         if (director == null || director.enemiesSpawned == null)
             return false;
-        var second = float.MaxValue;
+        var bestSquared = float.MaxValue;
         foreach (var parent in director.enemiesSpawned)
         {
             // If the Spawned field isn't found, every non-null parent counts as spawned.
@@ -72,10 +72,10 @@ internal static class CompassTargets
                 ? enemy.CenterTransform.position : enemy.transform.position;
             // Squared distances order the same as distances, so no square root is needed.
             var squared = (position - from).sqrMagnitude;
-            if (squared < second)
-                (second, best) = (squared, position);
+            if (squared < bestSquared)
+                (bestSquared, best) = (squared, position);
         }
-        return second < float.MaxValue;
+        return bestSquared < float.MaxValue;
     }
 
     private static bool NearestExtraction(Vector3 from, out Vector3 best)
@@ -87,7 +87,7 @@ internal static class CompassTargets
         {
             (points, pointsAt) = (Object.FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None), Time.time);
         }
-        var second = float.MaxValue;
+        var bestSquared = float.MaxValue;
         foreach (var point in points)
         {
             // The cached array can hold points destroyed since the fetch. Unity's null check drops
@@ -101,9 +101,9 @@ internal static class CompassTargets
             if (StateField != null && StateField.GetValue(point)?.ToString() == "Complete")
                 continue;
             var squared = (point.transform.position - from).sqrMagnitude;
-            if (squared < second)
-                (second, best) = (squared, point.transform.position);
+            if (squared < bestSquared)
+                (bestSquared, best) = (squared, point.transform.position);
         }
-        return second < float.MaxValue;
+        return bestSquared < float.MaxValue;
     }
 }

@@ -157,20 +157,20 @@ public class DecoyBear : MonoBehaviour
         if (!CompassTargets.Find(CompassTargets.Kind.Enemy, here, out var enemy))
             return;
         // The squared distance is compared with 40² = 1600, i.e. 40 m.
-        var horizontal = (enemy - here).sqrMagnitude;
-        if (horizontal > LureRange * LureRange)
+        var squared = (enemy - here).sqrMagnitude;
+        if (squared > LureRange * LureRange)
             return;
 
         // The next call waits until this one has played out, plus the gap.
-        var boom = loveSound != null && loveSound.Sounds is { Length: > 0 }
+        var callLength = loveSound != null && loveSound.Sounds is { Length: > 0 }
             && loveSound.Sounds[0] != null ? loveSound.Sounds[0].length : 2.3f;
-        nextLoveAt = Time.time + boom + LoveGap;
+        nextLoveAt = Time.time + callLength + LoveGap;
 
         cues++;
         // The tenth call sets expireAt to 0.3 s after its clip ends. From then on Lure only waits
         // to break.
         if (cues >= MaxCues)
-            expireAt = Time.time + boom + 0.3f; // the last call has played: then it breaks
+            expireAt = Time.time + callLength + 0.3f; // the last call has played: then it breaks
 
         if (SemiFunc.IsMultiplayer())
             photonView.RPC(nameof(HMPDecoyBearLoveRPC), RpcTarget.All);
@@ -202,7 +202,7 @@ public class DecoyBear : MonoBehaviour
             Scopes = PlayerScope.Enemies,
             Anchor = transform,
             VisionPoint = eye,
-            EyeHeight = CheckEvery,
+            EyeHeight = 0.25f,
             Body = physGrabObject,
             MaxHealth = MaxHealth
         }, photonView, 0);

@@ -5,7 +5,7 @@ namespace BrilaNex
     /// <summary>
     /// A puff of stuffing bursting out of the teddy bear when it falls apart.
     /// One burst of small brown and tan flakes that tumble and settle.
-    /// <br/>Built right in code, like <see cref="DropGlint"/>. Local, light, and it removes itself.
+    /// <br/>Built right in code, like <see cref="CompassShatter"/>. Local, light, and it removes itself.
     /// </summary>
     internal static class DecoyBearFluff
     {

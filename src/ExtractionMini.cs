@@ -49,18 +49,18 @@ namespace BrilaNex
             Matrix4x4 toFrame = ep.transform.worldToLocalMatrix;
             // Spawn's result stands on the parent's origin, facing its forward, scaled to the
             // given height. It returns null if there is no point or the copy fails the size check.
-            List<Renderer> any = Pick(ep, out string report);
+            List<Renderer> picked = Pick(ep, out string report);
             if (!logged)
             {
                 logged = true;
                 Plugin.Log.LogInfo(report);
             }
-            if (any.Count == 0 && ep.emojiScreen == null) return null;
+            if (picked.Count == 0 && ep.emojiScreen == null) return null;
 
             GameObject mini = new GameObject("Little Extraction Screen (from the level)");
             Transform pieces = new GameObject("Pieces").transform;
             pieces.SetParent(mini.transform, false);
-            bool frame = false;
+            bool seeded = false;
             Bounds box = default(Bounds);
             // Each world box's 8 corners are moved into the point's frame, and the local box grows
             // to hold them; the first call seeds it. A box turned into another frame comes out
@@ -72,12 +72,12 @@ namespace BrilaNex
                     // The bits of i choose the sign per axis: i = 5 (binary 101) is +x, -y, +z.
                     Vector3 c = wb.center + Vector3.Scale(wb.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
                     Vector3 p = toFrame.MultiplyPoint3x4(c);
-                    if (!frame) { box = new Bounds(p, Vector3.zero); frame = true; }
+                    if (!seeded) { box = new Bounds(p, Vector3.zero); seeded = true; }
                     else box.Encapsulate(p);
                 }
             };
 
-            foreach (Renderer r in any)
+            foreach (Renderer r in picked)
             {
                 MeshFilter mf = r.GetComponent<MeshFilter>();
                 if (mf == null || mf.sharedMesh == null) continue;   // skinned/text variants
@@ -108,10 +108,10 @@ namespace BrilaNex
             copy.emojiCopy = CopyText(ep.emojiScreen, pieces, toFrame, grow);
             copy.haulCopy = CopyText(ep.haulGoalScreen, pieces, toFrame, grow);
 
-            float biggest = frame ? Mathf.Max(box.size.x, box.size.y, box.size.z) : 0f;
+            float biggest = seeded ? Mathf.Max(box.size.x, box.size.y, box.size.z) : 0f;
             Plugin.Log.LogInfo($"Extraction Compass: copied {count} piece(s) from '{ep.name}', {box.size.x:0.00} x {box.size.y:0.00} x {box.size.z:0.00} m.");
             // No pieces, or the wrong size: show nothing rather than a jumble of meshes, and say why.
-            if (!frame || count == 0 || box.size.y < 0.15f || biggest > 4f)
+            if (!seeded || count == 0 || box.size.y < 0.15f || biggest > 4f)
             {
                 Plugin.Log.LogWarning("Extraction Compass: the copied screen doesn't look right (no pieces, or the wrong size); the built-in dollar sign stays. Send the 'extraction point's pieces' list to fix the pick, or set ExtractionScreenParts.");
                 UnityEngine.Object.Destroy(mini);
@@ -125,17 +125,17 @@ namespace BrilaNex
             // Yaw only: y is zeroed so the copy stays upright. A screen facing straight up or down
             // leaves almost nothing, and then no turn.
             screenOut.y = 0f;
-            Quaternion lean = screenOut.sqrMagnitude > 0.0001f
+            Quaternion turn = screenOut.sqrMagnitude > 0.0001f
                 ? Quaternion.FromToRotation(screenOut.normalized, Vector3.forward)
                 : Quaternion.identity;
             // A box 2 m tall with height 0.1 gives scale 0.05.
             float scale = height / box.size.y;
             Vector3 placed = new Vector3(box.center.x, box.min.y, box.center.z);
             mini.transform.SetParent(parent, false);
-            mini.transform.localRotation = lean;
+            mini.transform.localRotation = turn;
             mini.transform.localScale = Vector3.one * scale;
             // The box's bottom centre, scaled and turned, is moved onto the parent's origin.
-            mini.transform.localPosition = lean * (-placed * scale);   // foot, not centre: it stands on the parent
+            mini.transform.localPosition = turn * (-placed * scale);   // foot, not centre: it stands on the parent
             SetLayer(mini.transform, parent.gameObject.layer);
 
             // Right away, so the texts match before the first Update.
@@ -195,22 +195,22 @@ namespace BrilaNex
         /// </summary>
         private static List<Renderer> Pick(ExtractionPoint ep, out string report)
         {
-            List<Renderer> any = new List<Renderer>();
+            List<Renderer> picked = new List<Renderer>();
             Transform root = ep.transform;
             string[] words = SplitList(Settings.CompassExtractionParts.Value);
             // Where the machine's screens are, from its texts.
-            Bounds of = new Bounds(ep.emojiScreen.transform.position, Vector3.one * 0.3f);
+            Bounds screenBox = new Bounds(ep.emojiScreen.transform.position, Vector3.one * 0.3f);
             foreach (TMP_Text text in new[] { ep.emojiScreen, ep.haulGoalScreen })
             {
                 if (text == null) continue;
                 Renderer rr = text.GetComponent<Renderer>();
-                of.Encapsulate(rr != null && rr.bounds.size.sqrMagnitude > 1e-6f ? rr.bounds : new Bounds(text.transform.position, Vector3.one * 0.3f));
+                screenBox.Encapsulate(rr != null && rr.bounds.size.sqrMagnitude > 1e-6f ? rr.bounds : new Bounds(text.transform.position, Vector3.one * 0.3f));
             }
             // A margin around them, reaching further down for the counter's backing.
-            of.Expand(new Vector3(0.35f, 0.2f, 0.35f));
+            screenBox.Expand(new Vector3(0.35f, 0.2f, 0.35f));
             // Expand grows the size, so each side gains half: 0.175 m in x and z, 0.1 m up. The
             // bottom then drops a further 0.8 m.
-            of.SetMinMax(of.min - Vector3.up * 0.8f, of.max);
+            screenBox.SetMinMax(screenBox.min - Vector3.up * 0.8f, screenBox.max);
 
             // The machine's moving and flat parts, left out of the automatic pick.
             List<Transform> moving = new List<Transform>();
@@ -250,17 +250,17 @@ namespace BrilaNex
                 {
                     // By default: enabled, active, and centred inside the screen box, minus
                     // anything at or under a moving part.
-                    chosen = mr.enabled && mr.gameObject.activeInHierarchy && of.Contains(mr.bounds.center);
+                    chosen = mr.enabled && mr.gameObject.activeInHierarchy && screenBox.Contains(mr.bounds.center);
                     foreach (Transform m in moving)
                     {
                         if (mr.transform == m || mr.transform.IsChildOf(m)) { chosen = false; break; }
                     }
                 }
-                if (chosen) any.Add(mr);
+                if (chosen) picked.Add(mr);
                 table.Append("\n  ").Append(chosen ? "+ " : "- ").Append(path);
             }
             report = table.ToString();
-            return any;
+            return picked;
         }
 
         private void Update()

@@ -86,11 +86,9 @@ namespace BrilaNex {
                                         normals.Add(new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle()));
                                     }
                                 }
-                                int triangles = reader.ReadInt32();
-                                // Despite its name, triangles holds the number of indices, three
-                                // per triangle, not the number of triangles.
-                                int[] corners = new int[triangles];
-                                for (int t = 0; t < triangles; t++) corners[t] = reader.ReadInt32() + baseIndex;
+                                int indices = reader.ReadInt32();
+                                int[] corners = new int[indices];
+                                for (int t = 0; t < indices; t++) corners[t] = reader.ReadInt32() + baseIndex;
                                 submeshes.Add(corners);
                             }
                         }
@@ -180,17 +178,17 @@ namespace BrilaNex {
             // read the same wherever they are.
             if (part.MaterialName.StartsWith("Glow"))
             {
-                Color synced = part.Color;
+                Color opaque = part.Color;
                 // Alpha forced to 1 so the lens is drawn opaque; the 0.15 blend toward white
                 // lightens it.
-                synced.a = 1f;
+                opaque.a = 1f;
                 Shader unlit = Shader.Find("Sprites/Default");
                 if (unlit != null)
                 {
-                    Material lit = new Material(unlit) { name = part.MaterialName };
-                    lit.color = Color.Lerp(synced, Color.white, 0.15f);
-                    materialCache[part.MaterialName] = lit;
-                    return lit;
+                    Material lens = new Material(unlit) { name = part.MaterialName };
+                    lens.color = Color.Lerp(opaque, Color.white, 0.15f);
+                    materialCache[part.MaterialName] = lens;
+                    return lens;
                 }
             }
             // Without a template the built-in Standard shader is used.

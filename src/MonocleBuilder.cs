@@ -153,18 +153,18 @@ namespace BrilaNex {
             // scaled.
             Bounds visualBounds = PiecesBounds(visual);
             float visualExtent = Mathf.Max(visualBounds.size.x, visualBounds.size.y, visualBounds.size.z);
-            float boardExtent = Mathf.Max(merged.size.x, merged.size.y, merged.size.z);
+            float colliderExtent = Mathf.Max(merged.size.x, merged.size.y, merged.size.z);
             // Sized by the colliders' widest side when there are any,
             // otherwise 14 cm.
-            float targetWidth = colliderCount > 0 && boardExtent > 0.02f ? boardExtent : 0.14f;
+            float targetWidth = colliderCount > 0 && colliderExtent > 0.02f ? colliderExtent : 0.14f;
             targetWidth *= Settings.MonocleSizeVsDrone.Value;
             // With a 0.14 m target and the model about 1.2 units wide, the scale is about 0.117. A
             // near-zero extent keeps scale 1 to avoid dividing by zero.
             float modelScale = visualExtent > 0.00001f ? targetWidth / visualExtent : 1f;
             visual.localScale = Vector3.one * modelScale;
-            Vector3 boardCentre = colliderCount > 0 ? merged.center : Vector3.zero;
+            Vector3 colliderCentre = colliderCount > 0 ? merged.center : Vector3.zero;
             // The model's centre is scaled with it, then moved onto the colliders' centre.
-            visual.localPosition = boardCentre - visualBounds.center * modelScale;
+            visual.localPosition = colliderCentre - visualBounds.center * modelScale;
 
             MonocleItem script = clone.AddComponent<MonocleItem>();
             script.visual = visual;
@@ -174,7 +174,7 @@ namespace BrilaNex {
             // The lens as MonocleItem sees it: a centre, a facing and a radius.
             script.lensCentre = Vector3.zero; script.lensNormal = Vector3.forward; script.lensRadius = 0.5f;
             Plugin.Log.LogInfo($"All-Seeing Monocle: built from {cloneLabel}, " +
-                $"{targetWidth * 100f:0} cm (the drone's {colliderCount} collider(s) span {boardExtent * 100f:0} cm), " +
+                $"{targetWidth * 100f:0} cm (the drone's {colliderCount} collider(s) span {colliderExtent * 100f:0} cm), " +
                 $"${Settings.MonoclePriceK.Value}K, {Settings.MonocleCharges.Value} charges.");
             return clone;
         }

@@ -123,10 +123,10 @@ namespace BrilaNex
             Vector3 ahead = Vector3.Dot(axis, Vector3.forward) >= 0f ? Vector3.forward : Vector3.back;
             toRot = Quaternion.FromToRotation(axis, ahead) * fromRot;
             // Big enough for the whole screen out to its corner.
-            float wanted = main.fieldOfView * Mathf.Deg2Rad;
+            float fov = main.fieldOfView * Mathf.Deg2Rad;
             // The screen half-diagonal at eye distance, with a 25% margin. For example, a 70° fov
             // and 16:9 aspect give 0.3·tan35°·2.04·1.25 ≈ 0.54.
-            float need = EyeDistance * Mathf.Tan(wanted / 2f) * Mathf.Sqrt(1f + main.aspect * main.aspect) * 1.25f;
+            float need = EyeDistance * Mathf.Tan(fov / 2f) * Mathf.Sqrt(1f + main.aspect * main.aspect) * 1.25f;
             // With no lens radius, a tenfold zoom is used in its place.
             toScale = m.lensRadius > 0.00001f ? need / m.lensRadius : fromScale * 10f;
             // The centre of the lens on the view axis, at eye distance.

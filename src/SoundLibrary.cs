@@ -35,13 +35,13 @@ internal static class SoundLibrary
             return null;
         }
 
-        byte[] wav = new byte[stream.Length];
+        byte[] pcm = new byte[stream.Length];
         int got = 0;
         // Read may return fewer bytes than asked, so it loops until the buffer is full or the
         // stream ends.
-        while (got < wav.Length)
+        while (got < pcm.Length)
         {
-            int n = stream.Read(wav, got, wav.Length - got);
+            int n = stream.Read(pcm, got, pcm.Length - got);
             if (n <= 0) break;
             got += n;
         }
@@ -49,7 +49,7 @@ internal static class SoundLibrary
         // 16-bit little-endian mono samples, read from every byte that came in.
         float[] samples = new float[got / 2];
         for (int i = 0; i < samples.Length; i++)
-            samples[i] = (short)(wav[2 * i] | (wav[2 * i + 1] << 8)) / 32768f;
+            samples[i] = (short)(pcm[2 * i] | (pcm[2 * i + 1] << 8)) / 32768f;
 
         clip = AudioClip.Create(Path.GetFileNameWithoutExtension(file), samples.Length, 1, SampleRate, false);
         clip.SetData(samples, 0);
