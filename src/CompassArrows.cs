@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
@@ -18,8 +17,8 @@ namespace BrilaNex
         /// Read by reflection; when the field isn't found, the local player never counts as
         /// disabled and the arrows stay visible.
         /// </summary>
-        private static readonly System.Reflection.FieldInfo DisabledField =
-            HarmonyLib.AccessTools.Field(typeof(PlayerAvatar), "isDisabled");
+        private static readonly FieldInfo DisabledField =
+            AccessTools.Field(typeof(PlayerAvatar), "isDisabled");
 
         private static readonly FieldInfo HaulTextField =
             AccessTools.Field(typeof(HaulUI), "Text");
@@ -82,8 +81,8 @@ namespace BrilaNex
             public float length;
         }
 
-        private readonly System.Collections.Generic.List<Entry> entries =
-            new System.Collections.Generic.List<Entry>();
+        private readonly List<Entry> entries =
+            new List<Entry>();
 
         /// <summary>
         /// A used compass begins. There is one arrow per compass kind: using a compass of a
@@ -258,7 +257,7 @@ namespace BrilaNex
                         }
 
                         // The first aim snaps; after that the needle eases toward the target.
-                        entry.dir = (Vector3.Slerp(entry.dir, dir, 1f - Mathf.Exp(-14f * Time.deltaTime))).normalized;
+                        entry.dir = Vector3.Slerp(entry.dir, dir, 1f - Mathf.Exp(-14f * Time.deltaTime)).normalized;
                     }
                 }
 
@@ -293,9 +292,7 @@ namespace BrilaNex
                     // Floor of 6 keeps the countdown readable when the anchor text is tiny.
                     entry.timer.fontSize = Mathf.Max(6f, unit * Settings.TimerSizeVsText.Value);
 
-                    var gentle = Color.Lerp(entry.kind == CompassTargets.Kind.Enemy ? EnemyColour : ExtractionColour,
-                        Color.white, 0.35f);
-                    entry.timer.color = gentle;
+                    entry.timer.color = Color.Lerp(colour, Color.white, 0.35f);
                 }
             }
         }

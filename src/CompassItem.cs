@@ -122,11 +122,9 @@ namespace BrilaNex
             }
             else
             {
-                Vector3 where;
-
                 // The same target check the arrow uses, run from the user's position, so a compass
                 // isn't spent when its arrow would end at once.
-                if (!CompassTargets.Find(Kind, who.transform.position, out where))
+                if (!CompassTargets.Find(Kind, who.transform.position, out _))
                     reject = "no " + CompassTargets.Describe(Kind) + " to point to";
             }
 

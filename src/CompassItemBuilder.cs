@@ -148,13 +148,12 @@ internal static class CompassItemBuilder
         // 0.063) = 0.153 m, logged as "15 cm".
         var totalHeight = (FrameHeight + EmblemHeight) * scale;
 
-        var holderSize = bounds.size;
         var model = new GameObject("Compass Model").transform;
         model.SetParent(root, false);
         model.gameObject.layer = go.layer;
         // Centres the compass vertically on the pack's measured model. A near-empty bounds
         // (squared size at most 1e-6) falls back to the root origin.
-        model.localPosition = holderSize.sqrMagnitude > 1e-6f
+        model.localPosition = bounds.size.sqrMagnitude > 1e-6f
             ? bounds.center - Vector3.up * totalHeight / 2f
             : Vector3.zero;
         model.localScale = Vector3.one * scale;

@@ -52,7 +52,7 @@ namespace BrilaNex
             emission.rateOverTime = 0f;
             // One burst of 45 shards at the start and no steady emission. Together with the 0.1 s
             // duration and no looping, this makes the effect a single pop.
-            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)45) });
+            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, 45) });
 
             var shape = ps.shape;
             shape.shapeType = ParticleSystemShapeType.Sphere;

@@ -4,7 +4,6 @@ using HarmonyLib;
 using Photon.Pun;
 using ScopePartitioningLibrary;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace BrilaNex;
 

@@ -149,12 +149,7 @@ namespace BrilaNex
                 : Vector3.zero;
             anchor.localPosition = placed;
 
-            MeshLibrary.Model bodyModel = body;
-            Transform bodyParent = anchor;
-            string bodyName = "Decoy Bear Body";
-            Material bodyMaterial = neutral;
-            Vector3 bodySpin = default(Vector3);
-            MeshLibrary.Attach(bodyModel, bodyParent, bodyName, bodyMaterial, bodySpin).layer = prefab.layer;
+            MeshLibrary.Attach(body, anchor, "Decoy Bear Body", neutral).layer = prefab.layer;
 
             // The key: its own transform under the model, so winding it turns only the key.
             Transform key = new GameObject("Wind-up Key").transform;
@@ -165,12 +160,7 @@ namespace BrilaNex
             key.gameObject.layer = prefab.layer;
             if (keyModel != null)
             {
-                MeshLibrary.Model keyModelName = keyModel;
-                Transform keyParent = key;
-                string keyName = "Wind-up Key Model";
-                Material keyMaterial = neutral;
-                Vector3 keySpin = default(Vector3);
-                MeshLibrary.Attach(keyModelName, keyParent, keyName, keyMaterial, keySpin).layer = prefab.layer;
+                MeshLibrary.Attach(keyModel, key, "Wind-up Key Model", neutral).layer = prefab.layer;
             }
             else
             {

@@ -29,7 +29,7 @@ namespace BrilaNex
 
             // Kept inactive while it is set up, so the new system cannot start playing on the
             // default settings before the ones below are in place.
-            GameObject go = new GameObject("Decoy Bear Fluff");   // inactive while it is set up
+            GameObject go = new GameObject("Decoy Bear Fluff");
             go.SetActive(false);
             go.transform.position = at;
 
@@ -43,7 +43,7 @@ namespace BrilaNex
             main.startSize = new ParticleSystem.MinMaxCurve(0.02f, 0.06f);
             main.startRotation = new ParticleSystem.MinMaxCurve(0f, Mathf.PI * 2f);
             // Two colours, brown and tan: each flake picks one between them.
-            main.startColor = new ParticleSystem.MinMaxGradient(new UnityEngine.Color(0.55f, 0.33f, 0.17f), new UnityEngine.Color(0.95f, 0.88f, 0.75f));
+            main.startColor = new ParticleSystem.MinMaxGradient(new Color(0.55f, 0.33f, 0.17f), new Color(0.95f, 0.88f, 0.75f));
             // The burst carries the motion and light gravity pulls it down. World space,
             // so the flakes stay where the bear burst.
             main.gravityModifier = 0.15f;
@@ -54,7 +54,7 @@ namespace BrilaNex
             var emission = ps.emission;
             // No steady stream: every flake comes from the one burst at time 0.
             emission.rateOverTime = 0f;
-            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, (short)70) });
+            emission.SetBursts(new[] { new ParticleSystem.Burst(0f, 70) });
 
             // From a small sphere around the spot, not a single point.
             var shape = ps.shape;

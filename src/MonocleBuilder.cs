@@ -1,8 +1,6 @@
 using System.Collections.Generic;
-using System.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace BrilaNex {
     /// <summary>
@@ -231,7 +229,7 @@ namespace BrilaNex {
             for (int i = 0; i < 6; i++)
             {
                 // Links alternate a quarter turn so they read as interlocked.
-                AddPiece(parent, $"Chain Link {i + 1}", link, brass, layer, at, Quaternion.Euler(0f, (i % 2 == 0) ? 90f : 0f, 90f) * Quaternion.Euler(0f, 0f, 0f));
+                AddPiece(parent, $"Chain Link {i + 1}", link, brass, layer, at, Quaternion.Euler(0f, (i % 2 == 0) ? 90f : 0f, 90f));
                 at += new Vector3(0.025f, -0.075f, 0f);
             }
             // the clip at the end

@@ -1,7 +1,5 @@
 using System;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Photon.Pun;
 using System.Reflection;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -26,7 +24,7 @@ public class MonocleItem : MonoBehaviour
 
     /// <summary>The display model, a separate object following the item's position
     /// each frame (see Start for why it is not just a child of the item).</summary>
-    internal Transform? Display => display != null ? display!.transform : visual;
+    internal Transform? Display => display != null ? display.transform : visual;
     /// <summary>Whether the display is hidden while its bearer looks through it.</summary>
     internal bool hiddenByView;
 
@@ -88,29 +86,29 @@ public class MonocleItem : MonoBehaviour
         // the model faces is entirely its own business.
         try
         {
-            display = Instantiate(visual!.gameObject);
-            display!.name = "All-Seeing Monocle (model)";
-            SetLayer(display!.transform, modelLayer);
-            display!.SetActive(true);
-            foreach (var r in display!.GetComponentsInChildren<Renderer>(true))
+            display = Instantiate(visual.gameObject);
+            display.name = "All-Seeing Monocle (model)";
+            SetLayer(display.transform, modelLayer);
+            display.SetActive(true);
+            foreach (var r in display.GetComponentsInChildren<Renderer>(true))
             {
                 r.enabled = true;
             }
             // The original is hidden so that only the separate copy is drawn. The catch block
             // restores it if the copy fails.
-            visual!.gameObject.SetActive(false);
+            visual.gameObject.SetActive(false);
             Follow();
 
             if (Settings.MonocleDebugLog.Value)
             {
-                Plugin.Log.LogInfo($"{"All-Seeing Monocle"}: model drawn as its own object, {display!.GetComponentsInChildren<Renderer>().Length} piece(s), " +
-                    $"layer '{LayerMask.LayerToName(modelLayer)}', size {display!.transform.lossyScale.x:0.000}, at {display.transform.position}.");
+                Plugin.Log.LogInfo($"All-Seeing Monocle: model drawn as its own object, {display.GetComponentsInChildren<Renderer>().Length} piece(s), " +
+                    $"layer '{LayerMask.LayerToName(modelLayer)}', size {display.transform.lossyScale.x:0.000}, at {display.transform.position}.");
             }
         }
         catch (Exception ex)
         {
             // The model stays on the item.
-            Plugin.Log.LogWarning($"{"All-Seeing Monocle"}: drawing the model separately failed, keeping it on the item: {ex}");
+            Plugin.Log.LogWarning($"All-Seeing Monocle: drawing the model separately failed, keeping it on the item: {ex}");
             if (display != null) Object.Destroy(display);
             display = null;
             visual.gameObject.SetActive(true);
@@ -153,7 +151,7 @@ public class MonocleItem : MonoBehaviour
         wornBlend = Mathf.MoveTowards(wornBlend, target, step * Time.deltaTime);
         if (wearer != null) lastWearer = wearer;
         // Kept going while it comes back down too, from whoever it was last worn by.
-        if (wornBlend > 0 && lastWearer != null && FacePose(lastWearer!, out var faceP, out var faceR, out var faceS))
+        if (wornBlend > 0 && lastWearer != null && FacePose(lastWearer, out var faceP, out var faceR, out var faceS))
         {
             // Smoothstep of wornBlend (3b² - 2b³), so the move to the face eases in and out rather
             // than running at a constant rate. For example, b = 0.25 gives s ≈ 0.156, and b = 0.5
@@ -171,19 +169,18 @@ public class MonocleItem : MonoBehaviour
     /// changes: who is shown as the wearer, by what, on what.</summary>
     private void LogWearer(PlayerAvatar? wearer, bool shown, bool equipped)
     {
-        bool on = toggle != null && toggle!.toggleState;
+        bool on = toggle != null && toggle.toggleState;
         int toggler = Toggler;
         int localId = SemiFunc.PhotonViewIDPlayerAvatarLocal();
         string role = $"on {on}, toggled by {toggler}, this game's player {localId}, " +
             $"in level {SemiFunc.RunIsLevel()}, model shown {shown} (equipped {equipped}, hidden by own view {hiddenByView}), wearer " +
-            (wearer != null ? wearer!.name : "none");
+            (wearer != null ? wearer.name : "none");
         // Follow calls this every frame, so a line is written only when the description changes.
         if (role == lastWearerLog) return;
         lastWearerLog = role;
-        string eye = wearer == null ? "" : wearer!.PlayerVisionTarget != null && wearer.PlayerVisionTarget.VisionTransform != null
+        string eye = wearer == null ? "" : wearer.PlayerVisionTarget != null && wearer.PlayerVisionTarget.VisionTransform != null
             ? $", eye at {wearer.PlayerVisionTarget.VisionTransform.position}" : ", no eye transform (head height used)";
-        var m = display;
-        Plugin.Log.LogInfo("All-Seeing Monocle (others' view): " + role + eye + ", model at " + (m != null ? m!.transform.position.ToString() : "none") + ".");
+        Plugin.Log.LogInfo("All-Seeing Monocle (others' view): " + role + eye + ", model at " + (display != null ? display.transform.position.ToString() : "none") + ".");
     }
 
     /// <summary>The pose on the bearer's face: where, which way, and the scale
@@ -215,7 +212,7 @@ public class MonocleItem : MonoBehaviour
     /// player.</summary>
     private PlayerAvatar? Wearer()
     {
-        if (toggle == null || !toggle!.toggleState || !SemiFunc.RunIsLevel()) return null;
+        if (toggle == null || !toggle.toggleState || !SemiFunc.RunIsLevel()) return null;
         int id = Toggler;
         // An id below zero means no toggler could be read. The local player is left out because
         // they see through the lens rather than wearing it on the model.
@@ -257,9 +254,9 @@ public class MonocleItem : MonoBehaviour
     private void HostUpdate()
     {
         // Switched off: from any of the switches, any of the players.
-        if (!toggle!.toggleState)
+        if (!toggle.toggleState)
         {
-            if (hostActive && Settings.MonocleDebugLog.Value) Plugin.Log.LogInfo($"{"All-Seeing Monocle"}: switched off ({ChargesLeft} charges left).");
+            if (hostActive && Settings.MonocleDebugLog.Value) Plugin.Log.LogInfo($"All-Seeing Monocle: switched off ({ChargesLeft} charges left).");
             hostActive = false;
             return;
         }
@@ -278,7 +275,7 @@ public class MonocleItem : MonoBehaviour
             string? refusal = null;
             if (!SemiFunc.RunIsLevel()) refusal = "not in a level";
             else if (ChargesLeft <= 0) refusal = "no charge left";
-            else if (wearer == null || !HeldBy(wearer!)) refusal = "not held by the player who pressed it";
+            else if (wearer == null || !HeldBy(wearer)) refusal = "not held by the player who pressed it";
 
             if (refusal != null) { SwitchOff(refusal); return; }
 
@@ -292,7 +289,7 @@ public class MonocleItem : MonoBehaviour
         }
 
         // Still on: if the bearer lets go, give them a moment to grab hold again and then switch it off.
-        if (wearer == null || !HeldBy(wearer!))
+        if (wearer == null || !HeldBy(wearer))
         {
             // letGoTime of -1 means held. The first frame without a hold only stamps the time, and
             // the item switches off once the bearer has been let go for more than 0.3 s.
@@ -318,7 +315,7 @@ public class MonocleItem : MonoBehaviour
     private void SpendCharge()
     {
         if (battery != null) battery.RemoveFullBar(1);
-        if (Settings.MonocleDebugLog.Value) Plugin.Log.LogInfo($"{"All-Seeing Monocle"}: a charge used, {ChargesLeft} left.");
+        if (Settings.MonocleDebugLog.Value) Plugin.Log.LogInfo($"All-Seeing Monocle: a charge used, {ChargesLeft} left.");
     }
 
     private void SwitchOff(string why)
@@ -327,7 +324,7 @@ public class MonocleItem : MonoBehaviour
         // anything, even if the item is toggled on again.
         rejectedUntil = Time.time + 0.5f;
         hostActive = false;
-        toggle!.ToggleItem(false, -1);
+        toggle.ToggleItem(false, -1);
         if (Settings.MonocleDebugLog.Value) Plugin.Log.LogInfo("All-Seeing Monocle: switched off (" + why + ").");
     }
 
@@ -336,7 +333,7 @@ public class MonocleItem : MonoBehaviour
         if (physGrabObject == null || physGrabObject.playerGrabbing == null) return false;
         foreach (var g in physGrabObject.playerGrabbing)
         {
-            if (g != null && g!.playerAvatar == p) return true;
+            if (g != null && g.playerAvatar == p) return true;
         }
         return false;
     }
@@ -347,7 +344,7 @@ public class MonocleItem : MonoBehaviour
     /// them, in a level, and held by them.</summary>
     private void LocalUpdate()
     {
-        bool on = toggle!.toggleState
+        bool on = toggle.toggleState
             && Toggler == SemiFunc.PhotonViewIDPlayerAvatarLocal()
             && SemiFunc.RunIsLevel()
             && (physGrabObject == null || physGrabObject.grabbedLocal);   // Only while held here
@@ -366,7 +363,7 @@ public class MonocleItem : MonoBehaviour
 
     private void OnDisable()
     {
-        if (display != null) display!.SetActive(false);
+        if (display != null) display.SetActive(false);
         // End is called only after a matching Begin, so the two calls stay paired.
         if (localActive) { localActive = false; MonocleView.End(this); }
     }

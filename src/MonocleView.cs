@@ -326,7 +326,7 @@ namespace BrilaNex
             // No canvas is made until something actually has to be drawn.
             if (lensAlpha <= 0.001f && canvas == null)
             {
-                return; // nothing to draw yet
+                return;
             }
             EnsureCanvas();
             // The texture is drawn at a third of the screen resolution and stretched to fit. For
@@ -545,7 +545,7 @@ namespace BrilaNex
         {
             // The config text is matched to a state name ignoring case; anything else falls back
             // to Discover.
-            return System.Enum.TryParse(Settings.MonocleHighlight.Value, true, out ValuableDiscoverGraphic.State s)
+            return Enum.TryParse(Settings.MonocleHighlight.Value, true, out ValuableDiscoverGraphic.State s)
                 ? s
                 : ValuableDiscoverGraphic.State.Discover;
         }

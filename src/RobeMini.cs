@@ -40,7 +40,7 @@ internal static class RobeMini
             }
         }
         // The caller falls back to its own emblem here.
-        if (template == null) return null; // the caller falls back to its own emblem
+        if (template == null) return null;
 
         // Copies come out active at the origin with unit scale, so the measured bounds are in the
         // model's own space before the compass's scale or rotation applies.
