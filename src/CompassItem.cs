@@ -51,7 +51,7 @@ namespace BrilaNex
 
         private string Label
         {
-            get { return Kind == CompassTargets.Kind.Enemy ? "Pocket Enemy Compass" : "Pocket Extraction Compass"; }
+            get { return Kind == CompassTargets.Kind.Enemy ? CompassItemBuilder.EnemyName : CompassItemBuilder.ExtractionName; }
         }
 
         private void Awake()
@@ -81,7 +81,7 @@ namespace BrilaNex
 
                 if (mini != null)
                 {
-                    var builtIn = emblem.Find("Emblem (built in)");
+                    var builtIn = emblem.Find(CompassItemBuilder.SimpleEmblemName);
 
                     // The built-in emblem is hidden only when the mini actually spawned, so the
                     // item never ends up with no emblem.

@@ -36,7 +36,7 @@ internal static class CompassItemBuilder
     // Where the needle pivots.
     internal static readonly Vector3 SphereCentre = new(0f, 0.046f, 0f);
     // Where the emblem hangs from.
-    internal static readonly Vector3 Top = new(0f, 0.09f, 0f);
+    internal static readonly Vector3 Top = new(0f, FrameHeight, 0f);
 
     internal static GameObject BuildEnemy() =>
         Build(EnemyName, "Item Minelio Pocket Enemy Compass", CompassTargets.Kind.Enemy);
@@ -186,11 +186,11 @@ internal static class CompassItemBuilder
         // Colliders and the needle centre are in root space. They are offset by the model
         // position, and each model-space offset is multiplied by the scale.
         var c = model.localPosition;
-        // The frame box sits at half the frame height (0.045 = 0.09 / 2). The emblem box is
+        // The frame box sits at half the frame height. The emblem box is
         // centred half its height above Top and is 0.6 of its height across.
         BuildHelpers.ReplaceColliders(root,
         [
-            (c + new Vector3(0f, 0.045f, 0f) * scale,
+            (c + new Vector3(0f, FrameHeight / 2f, 0f) * scale,
                 Quaternion.identity, new Vector3(FrameWidth, FrameHeight, FrameWidth) * scale),
             (c + (Top + Vector3.up * EmblemHeight / 2f) * scale, Quaternion.identity,
                 new Vector3(EmblemHeight * 0.6f, EmblemHeight, EmblemHeight * 0.6f) * scale),

@@ -118,8 +118,8 @@ namespace BrilaNex
             item.name = PrefabName;
             item.itemName = DisplayName;
             item.itemNameLocalized = null;
-            item.description = "A wind-up teddy bear. Press [E] while holding it to wind it up: after 5 s it's armed and calls out to "
-                + "nearby enemies, 10 times, then falls apart. Once armed it can't go back in your inventory.";
+            item.description = $"A wind-up teddy bear. Press [E] while holding it to wind it up: after {DecoyBear.ArmingSeconds:0} s it's armed and calls out to "
+                + $"nearby enemies, {DecoyBear.MaxCues} times, then falls apart. Once armed it can't go back in your inventory.";
             item.itemType = SemiFunc.itemType.tracker;
             item.value = ShopPrice.Fixed(PrefabName, Settings.DecoyBearPriceK.Value);
             // The copy replaces the pack's item; the pack's icon is cleared.

@@ -104,7 +104,7 @@ internal static class RobeMini
         GameObject prefab = Resources.Load<GameObject>(RobePath);
         if (prefab == null)
         {
-            Plugin.Log.LogError("Enemy Compass: 'Enemies/Enemy - Robe' not found; the compass has no little Robe.");
+            Plugin.Log.LogError($"Enemy Compass: '{RobePath}' not found; the compass has no little Robe.");
             return null;
         }
 
