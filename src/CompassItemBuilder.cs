@@ -56,12 +56,12 @@ internal static class CompassItemBuilder
             Plugin.Log.LogError($"{label}: '{BasePath}' not found.");
             return null;
         }
-        var whole = MeshLibrary.Get("compass.mesh", "Compass_Frame");
+        var frameModel = MeshLibrary.Get("compass.mesh", "Compass_Frame");
         var glass = MeshLibrary.Get("compass.mesh", "Compass_Glass");
         var needle = MeshLibrary.Get("compass.mesh", "Compass_Needle");
         var emblem = MeshLibrary.Get("compass.mesh",
             kind == CompassTargets.Kind.Enemy ? "Compass_EmblemEnemy" : "Compass_EmblemExtraction");
-        if (whole == null || needle == null)
+        if (frameModel == null || needle == null)
             return null;
 
         // Made once and shared by both compasses.
@@ -158,7 +158,7 @@ internal static class CompassItemBuilder
             : Vector3.zero;
         model.localScale = Vector3.one * scale;
 
-        var frame = MeshLibrary.Attach(whole, model, "Compass Frame", metal);
+        var frame = MeshLibrary.Attach(frameModel, model, "Compass Frame", metal);
         frame.layer = go.layer;
         if (glass != null) MeshLibrary.Attach(glass, model, "Compass Glass", metal).layer = go.layer;
 

@@ -20,8 +20,8 @@ namespace BrilaNex
     {
         internal const string DisplayName = "Decoy Bear";
 
-        /// <summary>The library's small health pack, as the base. Changing it changes this prefab's art.</summary>
         private const string PrefabName = "Item Minelio Decoy Bear";
+        /// <summary>The library's small health pack, as the base. Changing it changes this prefab's art.</summary>
         private const string BasePath = "Items/Item Health Pack Small";
 
         /// <summary>The model's height, metres.</summary>
